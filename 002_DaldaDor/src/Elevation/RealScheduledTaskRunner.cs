@@ -1,0 +1,18 @@
+using Microsoft.Win32.TaskScheduler;
+
+namespace DaldaDor.Elevation;
+
+/// <summary>Starts a registered scheduled task through Task Scheduler.</summary>
+public sealed class RealScheduledTaskRunner : IScheduledTaskRunner
+{
+    public void Run(string taskName)
+    {
+        // The second FindTask argument asks for the task to be searched under the highest
+        // available rights, the same way the setup checks for it.
+        using var service = TaskService.Instance;
+        var task = service.FindTask(taskName, true)
+            ?? throw new InvalidOperationException("scheduled task \"" + taskName + "\" is not registered yet — elevation setup hasn't run");
+        // Run is given no arguments; the task's registered action line supplies everything.
+        task.Run(Array.Empty<string>());
+    }
+}
