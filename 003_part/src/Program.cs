@@ -189,7 +189,7 @@ internal class Program {
             var skippedFields = plan.SkippedFields;
             AgentLog.Write($"apply: the signed request checks out, {plan.Settings.Count} settings planned");
             // Settings named in SkipMechanismIds are dropped, and when a VPN is active the MTU
-            // settings are left out and reported in MtuSkippedForVpn.
+            // settings are left out and reported in VpnMtuSkipped.
             var (settings, vpnMtuSkipped) = ElevatedApplyPlanner.Filter(plan.Settings, request.SkipMechanismIds,
                 new SystemVpnDetector(null).Detect().Active);
             var store = OriginalConfigStore.ForAgent(data);
@@ -204,7 +204,7 @@ internal class Program {
                 Settings: settingResults,
                 Error: null,
                 SkippedFields: skippedFields,
-                MtuSkippedForVpn: vpnMtuSkipped);
+                VpnMtuSkipped: vpnMtuSkipped);
         } catch (Exception ex) {
             // Any failure before the settings loop, such as an unreadable, badly owned or
             // failed-to-plan request, becomes one failed result with no per-setting entries.

@@ -41,17 +41,17 @@ public static class AnalysisHeadline
         // still shows Differs.
         var headline = (differs, comparedCount) switch
         {
-            (true, _) => new AnalysisHeadlineText(Differs, [], Bold: true),
+            (true, _) => new AnalysisHeadlineText(Differs, [], ShowReviewButton: true),
             (_, > 0) => new AnalysisHeadlineText(
                 connectionWorth ? Differs : NothingToFix,
                 !connectionWorth && settingsUnreadable ? [SomeUnreadable] : [],
-                Bold: false),
+                ShowReviewButton: false),
             _ when connectionWorth => new AnalysisHeadlineText(
-                ConnectionWorthALook, [NotComparedNote(settings)], Bold: false),
+                ConnectionWorthALook, [NotComparedNote(settings)], ShowReviewButton: false),
             // Signed out, nothing read, connection readable: only the connection's
             // own statement, so the heading doesn't contradict it.
             _ when settings is SettingsOutcome.Unlicensed && connectionReadable =>
-                new AnalysisHeadlineText(NothingToFixConnection, [SignInNote], Bold: false),
+                new AnalysisHeadlineText(NothingToFixConnection, [SignInNote], ShowReviewButton: false),
             _ => new AnalysisHeadlineText(
                 CouldntCheck, [settings is SettingsOutcome.Failed f ? f.Reason
                     : settings is SettingsOutcome.Unlicensed ? ConnectionAlsoFailed : NoneReadable], false),

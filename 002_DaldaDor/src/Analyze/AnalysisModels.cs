@@ -18,7 +18,7 @@ public static class AnalysisRows
     /// <summary>A row's left-edge colour, shared by both cards.</summary>
     public static AnalysisColour Colour(this AnalysisState state) => state switch
     {
-        AnalysisState.WorthALook or AnalysisState.Stuck => AnalysisColour.Amber,
+        AnalysisState.WorthALook or AnalysisState.Different => AnalysisColour.Amber,
         AnalysisState.Matches => AnalysisColour.Green,
         _ => AnalysisColour.Grey,
     };

@@ -1,5 +1,15 @@
 namespace DaldaDor.Api;
 
+/// <summary>An RFC 7807 problem document, the body of an API error.</summary>
+public sealed record ProblemDetails
+{
+    public string? Type { get; init; }
+    public string? Title { get; init; }
+    public int? Status { get; init; }
+    public string? Detail { get; init; }
+    public string? Instance { get; init; }
+}
+
 /// <summary>Public server metadata (no auth) — drives update prompts.</summary>
 public sealed record ServerMeta
 {

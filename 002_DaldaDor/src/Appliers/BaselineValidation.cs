@@ -9,8 +9,17 @@ namespace DaldaDor.Appliers;
 /// <summary>Raised when a captured value cannot be replayed exactly.</summary>
 public class InvalidBaselineException : Exception
 {
+    public InvalidBaselineException(string mechanismId, string? field, string? rawValue)
+        : base($"Invalid baseline value for {mechanismId} ({field}): '{rawValue}'.")
+    {
+        MechanismId = mechanismId;
+        Field = field;
+        RawValue = rawValue;
+    }
+
     public string MechanismId { get; }
     public string? Field { get; }
+    public string? RawValue { get; }
 }
 
 /// <summary>

@@ -15,7 +15,7 @@ public sealed class DryRunCommandRunner : ICommandRunner
     /// </summary>
     public Task<CommandResult> RunAsync(
         string path, IReadOnlyList<string> arguments, CancellationToken ct = default) =>
-        Task.FromResult(new CommandResult(ExitCode: 0, StandardOutput: string.Empty, StandardError: string.Empty));
+        Task.FromResult(new CommandResult(ExitCode: 0, Stdout: string.Empty, ErrorText: string.Empty));
 }
 
 /// <summary>

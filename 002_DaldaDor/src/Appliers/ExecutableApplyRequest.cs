@@ -1,6 +1,5 @@
 using System.Net;
 using DaldaDor.Api;
-using DaldaDor.Orchestration;
 
 namespace DaldaDor.Appliers;
 
@@ -19,6 +18,33 @@ public interface IRouteAdapterSource
     int? InterfaceIndexFor(IPAddress destination);
 }
 
+/// <summary>
+/// What the app hands the elevated Agent: the signed document exactly as the API sent it, the
+/// resolved target per setting id, and the mechanisms to leave out.
+/// </summary>
+public sealed record ElevatedApplyRequest(
+    string Encoded,
+    string KeyId,
+    IReadOnlyDictionary<string, string> ResolvedTargetsBySettingId,
+    IReadOnlyList<string>? SkipMechanismIds = null);
+
+/// <summary>The Agent's answer to an apply; VpnMtuSkipped says the MTU was left alone for a VPN.</summary>
+public sealed record ElevatedApplyResult(
+    bool Success,
+    IReadOnlyList<ElevatedSettingResult> Settings,
+    string? Error,
+    IReadOnlyList<string>? SkippedFields = null,
+    bool VpnMtuSkipped = false);
+
+/// <summary>One setting of an apply: whether it was written and read back.</summary>
+public sealed record ElevatedSettingResult(
+    string SettingId,
+    string MechanismId,
+    bool Applied,
+    bool Verified,
+    string? Error,
+    bool RebootRequired);
+
 /// <summary>Runs an elevated apply and returns its result.</summary>
 public interface IElevatedApplyLauncher
 {
@@ -28,7 +54,6 @@ public interface IElevatedApplyLauncher
 public interface IActiveNetworkAdapterDetector { string Detect(); }
 public interface IVpnDetector { VpnStatus Detect(); }
 public interface IActiveConnectionKindDetector { ActiveConnection Detect(); }
-public interface IAdapterCatalog { IReadOnlyList<string> Names { get; } IReadOnlyList<string> Guids { get; } }
 
 /// <summary>Reads and writes registry DWORD values.</summary>
 public interface IWindowsRegistry

@@ -5,5 +5,7 @@ namespace DaldaDor.Licensing;
 /// </summary>
 public sealed class ActivationException : Exception
 {
+    public ActivationException(ActivationErrorKind kind) : base($"Device activation failed: {kind}.") => Kind = kind;
+
     public ActivationErrorKind Kind { get; }
 }

@@ -1,3 +1,5 @@
+using DaldaDor.Api;
+
 namespace DaldaDor.Licensing;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using DaldaDor.Settings;
-
 namespace DaldaDor.Monitor;
 
 /// <summary>Which problems are worth an alert, and after how long.</summary>

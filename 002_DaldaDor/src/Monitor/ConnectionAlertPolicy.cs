@@ -1,5 +1,3 @@
-using DaldaDor.Settings;
-
 namespace DaldaDor.Monitor;
 
 /// <summary>One notification: a title and a line of plain text.</summary>

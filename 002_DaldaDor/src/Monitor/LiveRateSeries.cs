@@ -1,5 +1,3 @@
-using DaldaDor.App;
-
 namespace DaldaDor.Monitor;
 
 /// <summary>

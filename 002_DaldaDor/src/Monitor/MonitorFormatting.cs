@@ -1,5 +1,4 @@
 using System.Globalization;
-using DaldaDor.App;
 
 namespace DaldaDor.Monitor;
 

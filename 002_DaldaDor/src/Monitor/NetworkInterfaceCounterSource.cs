@@ -1,5 +1,4 @@
 using System.Net.NetworkInformation;
-using DaldaDor.App;
 
 namespace DaldaDor.Monitor;
 

@@ -166,3 +166,19 @@ public sealed class NetworkProfileStore {
         }
     }
 }
+
+/// A network the app has seen: its key, display name, when it was last seen and the optimizer
+/// choices saved for it.
+public sealed record NetworkProfile {
+    public required string Key { get; init; }
+    public required string Name { get; init; }
+    public DateTimeOffset LastSeen { get; init; }
+    public bool UserRenamed { get; init; }
+    public NetworkProfileChoices? Choices { get; init; }
+}
+
+/// The Quick Optimizer choices saved for one network. Pppoe is settable so a copy can be filled in
+/// once a suggestion arrives.
+public sealed record NetworkProfileChoices(string? ConnectionType, int? Mode, bool? Pppoe, int? DetectedPathMtu = null) {
+    public bool? Pppoe { get; set; } = Pppoe;
+}

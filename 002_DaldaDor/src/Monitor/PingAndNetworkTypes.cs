@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.NetworkInformation;
 
 namespace DaldaDor.Monitor;
@@ -18,6 +19,18 @@ public interface IPinger
 /// None means there is no primary link at all.
 /// </summary>
 public enum PrimaryLinkKind { None, WiFi, Wired, Other }
+
+/// <summary>
+/// The connection traffic leaves by: its kind, adapter and gateway. HasWifiAdapter says a Wi-Fi
+/// adapter is up as well, whichever link is primary.
+/// </summary>
+public sealed record PrimaryLink(PrimaryLinkKind Kind, string? AdapterName, IPAddress? Gateway, bool IsConnected)
+{
+    public bool HasWifiAdapter { get; init; }
+
+    /// <summary>No primary link at all.</summary>
+    public static PrimaryLink None { get; } = new(PrimaryLinkKind.None, null, null, false);
+}
 
 /// <summary>Reads the primary connection right now.</summary>
 public interface IPrimaryLinkReader

@@ -37,12 +37,6 @@ public sealed record RangeStats(
     TimeZoneInfo Zone,
     string AppVersion);
 
-public sealed record RatePeak(double Mbps, DateTimeOffset At);
-
-public sealed record ReportSpeedTests(int Count, ReportMinMaxAvg Download, ReportMinMaxAvg Upload, ReportMinMaxAvg Latency);
-
-public sealed record ReportMinMaxAvg(double Min, double Avg, double Max);
-
 public static class RangeStatsBuilder
 {
     public static RangeStats Build(RangeStatsInput input)
@@ -124,7 +118,7 @@ public static class RangeStatsBuilder
             Poor: monPoor,
             Offline: offline,
             InternetDown: internetDown,
-            NotMonitored: Math.Max(0, length - measured));
+            NoData: Math.Max(0, length - measured));
 
         // Volume-weighted across buckets — one short probe cannot mean a whole hour.
         IEnumerable<(long t, int span, int n, long dAvg, long uAvg, long dMax, long uMax)> rows =

@@ -43,7 +43,7 @@ public static class HistoryChartMath
     public static double ScaleFor(
         IReadOnlyList<DaldaDor.Monitor.ChartBucket>? buckets)
     {
-        return GraphAxis.NiceMax(PeakMaxMbps(buckets), minimumMax: 1);
+        return GraphAxis.NiceMax(PeakMaxMbps(buckets), minAxisMbps: 1);
     }
 
     public static double X(int index, int count, double width)
@@ -174,10 +174,11 @@ public static class HistoryChartMath
                 continue;
             var parsed = DaldaDor.Monitor.HistoryNames
                 .Parse(o.Kind);
-            // Only Degraded or Down outages can raise the status, and only to a worse value,
-            // relying on enum order.
-            if (parsed is DaldaDor.Monitor.HealthStatus.Degraded
-                or DaldaDor.Monitor.HealthStatus.Down
+            // Only Poor, InternetDown or Offline outages can raise the status, and only to a worse
+            // value, relying on enum order.
+            if (parsed is DaldaDor.Monitor.HealthStatus.Poor
+                or DaldaDor.Monitor.HealthStatus.InternetDown
+                or DaldaDor.Monitor.HealthStatus.Offline
                 && parsed > status)
                 status = parsed.Value;
         }

@@ -58,10 +58,10 @@ public static class RestoreSummary
                     + "Could not check: " + notChecked + ". Connect that adapter and try again.";
             }
 
-            // Only failures with nothing restored are Failed; unchecked settings alone, or a
+            // Only failures with nothing restored are an Error; unchecked settings alone, or a
             // partial restore, stay a Warning.
             return new RestoreSummaryText(
-                strangers.Length > 0 && !restored ? RestoreSeverity.Failed : RestoreSeverity.Warning,
+                strangers.Length > 0 && !restored ? RestoreSeverity.Error : RestoreSeverity.Warning,
                 message + leftAlone + restartNotice);
         }
 

@@ -3,19 +3,6 @@ using DaldaDor.ViewModels;
 namespace DaldaDor.Presentation;
 
 /// <summary>
-/// The taskbar theme, reported by the OS.
-/// </summary>
-public enum TaskbarTheme
-{
-    /// <summary>
-    /// Light and Dark are the only themes, and each doubles the icon files needed per tray state.
-    /// </summary>
-    Light,
-
-    Dark,
-}
-
-/// <summary>
 /// The tray icon image files and where they are chosen from.
 /// </summary>
 public static class TrayIconFiles

@@ -553,7 +553,7 @@ public sealed partial class OptimizerViewModel : ObservableObject
                     document.Encoded,
                     document.KeyId,
                     targets,
-                    Skip: skipMtu || SelectedAdapter is null ? ["windows.netipinterface"] : null);
+                    SkipMechanismIds: skipMtu || SelectedAdapter is null ? ["windows.netipinterface"] : null);
                 var result = await _applyLauncher.RunAsync(request).ConfigureAwait(true);
                 // A detection failure at apply-start doesn't override the calculation's notice.
                 ApplyNotice ??= result.VpnMtuSkipped

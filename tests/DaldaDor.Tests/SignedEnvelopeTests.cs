@@ -1,0 +1,65 @@
+using System.Buffers.Text;
+using System.Text;
+using DaldaDor.Signing;
+using NSec.Cryptography;
+
+namespace DaldaDor.Tests;
+
+public class SignedEnvelopeTests
+{
+    private sealed record Payload(string Name);
+
+    private static readonly Key SigningKey = Key.Create(SignatureAlgorithm.Ed25519);
+    private static byte[] PublicKey => SigningKey.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+
+    private static string Sign(string json, Key? key = null)
+    {
+        var payload = Encoding.UTF8.GetBytes(json);
+        var signature = SignatureAlgorithm.Ed25519.Sign(key ?? SigningKey, payload);
+        return Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(signature);
+    }
+
+    [Fact]
+    public void AGoodEnvelopeDecodes()
+    {
+        var payload = SignedEnvelope.VerifyAndDecode<Payload>(Sign("""{"name":"quick"}"""), PublicKey);
+
+        Assert.Equal("quick", payload.Name);
+    }
+
+    public static TheoryData<string, string> Rejected()
+    {
+        var good = Sign("""{"name":"quick"}""");
+        var signature = good.Split('.')[1];
+        var other = Key.Create(SignatureAlgorithm.Ed25519);
+        return new()
+        {
+            { good.Split('.')[0], "segment" },
+            { good + ".extra", "segment" },
+            { "***." + signature, "base64url" },
+            { Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"name":"tampered"}""")) + "." + signature, "does not match" },
+            { Sign("""{"name":"quick"}""", other), "does not match" },
+            { Sign("null"), "null" },
+            { Sign("[1,2"), "not valid" },
+        };
+    }
+
+    [Theory]
+    [MemberData(nameof(Rejected))]
+    public void BadEnvelopesAreRejected(string encoded, string reason)
+    {
+        var e = Assert.Throws<SignatureVerificationException>(
+            () => SignedEnvelope.VerifyAndDecode<Payload>(encoded, PublicKey));
+
+        Assert.Contains(reason, e.Message);
+    }
+
+    [Fact]
+    public void AnInvalidKeyIsRejected()
+    {
+        var e = Assert.Throws<SignatureVerificationException>(
+            () => SignedEnvelope.VerifyAndDecode<Payload>(Sign("""{"name":"quick"}"""), new byte[31]));
+
+        Assert.Contains("invalid public key", e.Message);
+    }
+}
