@@ -275,7 +275,7 @@ public sealed partial class AnalyzeSettingsViewModel : ObservableObject
         // touch the operating system, so they are read off the UI thread.
         var (link, wifi, saver, savedChoices) = await Task.Run(async () => (
             _primaryLink.Read(),
-            await _wifi.ReadAsync(forceLocationLookup: false, token).ConfigureAwait(false),
+            await _wifi.ReadAsync(includeSsid: false, token).ConfigureAwait(false),
             _power.IsBatterySaver,
             _savedChoices()), token).ConfigureAwait(true);
 
