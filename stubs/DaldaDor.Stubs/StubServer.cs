@@ -29,8 +29,10 @@ public static class StubServer
         {
             throw new ArgumentException($"Provider must be cloudflare, ndt7 or ookla, not '{provider}'.");
         }
+        app.UseWebSockets();
         ApiEndpoints.Map(app, app.Services.GetRequiredService<StubState>(), provider,
             app.Configuration.GetValue("ChunkBytes", 25_000_000), app.Configuration.GetValue("ParallelStreams", 4));
+        SpeedTestEndpoints.Map(app, TimeSpan.FromSeconds(app.Configuration.GetValue("Ndt7Seconds", 3.0)));
         return app;
     }
 
