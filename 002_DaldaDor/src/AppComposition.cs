@@ -85,7 +85,6 @@ public static class AppComposition
             deviceInfo.Os,
             deviceInfo.OsVersion,
             dispatcher,
-            sharedStatus: null,
             vpnDetector: new SystemVpnDetector());
         // Follow later changes of the activated device id.
         auth.PropertyChanged += (_, e) =>
