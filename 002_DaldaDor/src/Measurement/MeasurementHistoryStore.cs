@@ -35,7 +35,7 @@ public sealed class MeasurementHistoryStore
 
     public void ClearAll()
     {
-        // File.Delete is a no-op when the file doesn't exist.
-        File.Delete(_path);
+        // The check makes clearing an empty history a no-op.
+        if (File.Exists(_path)) File.Delete(_path);
     }
 }

@@ -36,5 +36,8 @@ public sealed class OoklaPreferredServerStore
         File.WriteAllText(_path, JsonSerializer.Serialize(server, ApiClient.JsonOptions));
     }
 
-    public void Clear() => File.Delete(_path);
+    public void Clear()
+    {
+        if (File.Exists(_path)) File.Delete(_path);
+    }
 }
