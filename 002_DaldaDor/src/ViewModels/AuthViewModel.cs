@@ -688,7 +688,7 @@ public sealed partial class AuthViewModel : ObservableObject
     [RelayCommand]
     private void GetLicense()
         => _urlLauncher.Launch(
-            "https://accounts.vendor.example/login?redirect=/plans&email="
+            Presentation.CustomerPortalLink.BaseUrl() + "/login?redirect=/plans&email="
             + Uri.EscapeDataString(Email));
 
     [RelayCommand]
