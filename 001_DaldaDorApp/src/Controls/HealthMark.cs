@@ -16,7 +16,7 @@ public sealed class HealthMark : Grid
     private const double Box = 12;
     private readonly Ellipse _dot = new() { Width = 10, Height = 10, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     private readonly Canvas _warning = new() { Width = Box, Height = Box, Visibility = Visibility.Collapsed };
-    private HealthDotTone _tone = HealthDotTone.Muted;
+    private HealthDotTone _tone = HealthDotTone.Grey;
 
     public HealthDotTone Tone
     {
@@ -31,12 +31,12 @@ public sealed class HealthMark : Grid
             // assigns a fresh brush.
             if (!warning)
             {
-                // Any tone other than Good, Attention or Poor falls back to the muted brush.
+                // Any tone other than Green, Amber or Red falls back to the muted brush.
                 _dot.Fill = Brush(value switch
                 {
-                    HealthDotTone.Good => "SCGreenBrush",
-                    HealthDotTone.Attention => "SCAmberBrush",
-                    HealthDotTone.Poor => "SCHealthPoorBrush",
+                    HealthDotTone.Green => "SCGreenBrush",
+                    HealthDotTone.Amber => "SCAmberBrush",
+                    HealthDotTone.Red => "SCHealthPoorBrush",
                     _ => "SCMutedBrush"
                 });
             }
@@ -55,9 +55,9 @@ public sealed class HealthMark : Grid
         Canvas.SetLeft(dot, 5.2); Canvas.SetTop(dot, 8);
         _warning.Children.Add(polygon); _warning.Children.Add(mark); _warning.Children.Add(dot);
         Children.Add(_dot); Children.Add(_warning);
-        // Applying Muted here sets the initial dot fill, which the field initializer alone does
+        // Applying Grey here sets the initial dot fill, which the field initializer alone does
         // not.
-        Tone = HealthDotTone.Muted;
+        Tone = HealthDotTone.Grey;
     }
 
     /// <summary>

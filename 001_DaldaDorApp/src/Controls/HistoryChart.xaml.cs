@@ -396,8 +396,8 @@ public sealed partial class HistoryChart : UserControl
         var baseline = height;
         foreach (var marker in OutageMarkers.Build(_outages, buckets, _now))
         {
-            // An unrecognised outage kind is drawn as Unhealthy.
-            var status = HistoryNames.Parse(marker.Outage.Kind) ?? HealthStatus.Unhealthy;
+            // An unrecognised outage kind is drawn as Poor.
+            var status = HistoryNames.Parse(marker.Outage.Kind) ?? HealthStatus.Poor;
             var segment = new Rectangle
             {
                 Width = Math.Max(6, marker.WidthFraction * width),
@@ -432,7 +432,7 @@ public sealed partial class HistoryChart : UserControl
         // The instant the bucket ages were computed against — the same clock
         // the caller used to build the buckets, so redraws agree with them.
         DateTimeOffset now,
-        MonitorHistoryRange range = MonitorHistoryRange.Hour1,
+        MonitorHistoryRange range = MonitorHistoryRange.Hour,
         IReadOnlyList<HourRow>? hours = null,
         IReadOnlyList<OutageRecord>? outages = null)
     {
@@ -470,7 +470,7 @@ public sealed partial class HistoryChart : UserControl
         var plotHeight = Plot.ActualHeight;
         AxisDrawing.Rebuild(AxisLabels, GridLines,
             GraphAxis.ScaleFor(scale, 5),
-            plotWidth, plotHeight, ghostLabel: false);
+            plotWidth, plotHeight, compact: false);
         DrawTicks(buckets, zone, plotWidth);
         Markers.Children.Clear();
         // Called before the empty-data early return so a stale selection outline is re-placed or
@@ -607,7 +607,7 @@ public sealed partial class HistoryChart : UserControl
         return (Brush)resources[MonitorHistoryFormatting.ColourFor(status) switch
         {
             StatusColour.Green => "SCGreenBrush",
-            StatusColour.Orange => "SCOrangeBrush",
+            StatusColour.Amber => "SCOrangeBrush",
             _ => "SCRedBrush",
         }]!;
     }

@@ -41,17 +41,17 @@ public sealed partial class AuthView : UserControl
     private static (SolidColorBrush Foreground, Brush Background) ToneBrushes(AccountTone tone) => tone switch
     {
         AccountTone.Success => ((SolidColorBrush)Res("SCGreenBrush"), Res("SCGreenBgBrush")),
-        AccountTone.Copper => ((SolidColorBrush)Res("SCAmberBrush"), Res("SCAmberBgBrush")),
-        AccountTone.Danger => ((SolidColorBrush)Res("SCRedBrush"), Res("SCRedBgBrush")),
-        AccountTone.Brand => ((SolidColorBrush)Res("SCNavyBrush"), Res("SCSurface3Brush")),
+        AccountTone.Warning => ((SolidColorBrush)Res("SCAmberBrush"), Res("SCAmberBgBrush")),
+        AccountTone.Error => ((SolidColorBrush)Res("SCRedBrush"), Res("SCRedBgBrush")),
+        AccountTone.Info => ((SolidColorBrush)Res("SCNavyBrush"), Res("SCSurface3Brush")),
         _ => ((SolidColorBrush)Res("SCNavyBrush"), Res("SCSurface2Brush")),
     };
 
     private static string ToneGlyph(AccountTone tone) => tone switch
     {
         AccountTone.Success => "\uE930",
-        AccountTone.Copper => "\uE7BA",
-        AccountTone.Danger => "\uEA39",
+        AccountTone.Warning => "\uE7BA",
+        AccountTone.Error => "\uEA39",
         _ => "\uE946",
     };
 
@@ -242,7 +242,7 @@ public sealed partial class AuthView : UserControl
 
         if (!string.IsNullOrEmpty(ViewModel.LicensePickerError))
         {
-            var (fg, bg) = ToneBrushes(AccountTone.Danger);
+            var (fg, bg) = ToneBrushes(AccountTone.Error);
             panel.Children.Add(new Border
             {
                 Background = bg,
@@ -373,7 +373,7 @@ public sealed partial class AuthView : UserControl
             dialog?.Hide();
         };
 
-        noticeHost.Child = StatusBox(AccountTone.Brand, string.Empty, ViewModel.LicensePickerNotice, signInOtherButton);
+        noticeHost.Child = StatusBox(AccountTone.Info, string.Empty, ViewModel.LicensePickerNotice, signInOtherButton);
         panel.Children.Add(noticeHost);
 
         var buttons = new Grid

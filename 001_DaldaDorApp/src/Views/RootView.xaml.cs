@@ -63,15 +63,15 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
     /// When no connection type is saved, <paramref name="link"/> (the detected
     /// kind of the primary link) fills it in for Wi-Fi or a direct cable.
     /// </summary>
-    public void ShowQuickOptimizer(NetworkProfileChoices? saved, PrimaryLinkKind link = PrimaryLinkKind.Unknown)
+    public void ShowQuickOptimizer(NetworkProfileChoices? saved, PrimaryLinkKind link = PrimaryLinkKind.Other)
     {
         // A saved connection type always wins over the detected link kind.
         if (saved?.ConnectionType is null)
         {
             var fallback = link switch
             {
-                PrimaryLinkKind.Wifi => "wifi",
-                PrimaryLinkKind.DirectEthernet => "direct_ethernet",
+                PrimaryLinkKind.WiFi => "wifi",
+                PrimaryLinkKind.Wired => "direct_ethernet",
                 _ => null,
             };
             // Only Wi-Fi and direct Ethernet produce a fallback. Any other link kind leaves the
@@ -226,7 +226,7 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
             // read at all.
             if (!ElevatedDataFolder.Default.IsTrustworthy)
             {
-                RestoreCheckState = RestoreState.Untrusted;
+                RestoreCheckState = RestoreState.NothingToRestore;
                 CanRestore = false;
                 return;
             }
@@ -236,8 +236,8 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
             var service = new NetworkBaselineService(store);
             var check = await service.CheckAsync(registry).ConfigureAwait(true);
             RestoreCheckState = RestoreSummary.StateFor(check);
-            // Any check result other than Unchanged makes restore available.
-            CanRestore = check != BaselineCheck.Unchanged;
+            // Any check result other than Matches makes restore available.
+            CanRestore = check != BaselineCheck.Matches;
         }
         catch (Exception)
         {
@@ -245,7 +245,7 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
             // error, licensing unavailable): leave the routine reachable rather
             // than locking someone out of their own restore because the
             // detection itself failed.
-            RestoreCheckState = RestoreState.CannotVerify;
+            RestoreCheckState = RestoreState.CouldNotCheck;
             CanRestore = true;
         }
     }
@@ -409,10 +409,10 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
             case LicenseCta.StartTrial:
                 Auth.StartTrialCommand.Execute(null);
                 break;
-            case LicenseCta.BuyLicense:
+            case LicenseCta.GetLicense:
                 Auth.GetLicenseCommand.Execute(null);
                 break;
-            case LicenseCta.AccountSettings:
+            case LicenseCta.ManageAccount:
                 Auth.ManageAccountCommand.Execute(null);
                 break;
             default:
@@ -519,7 +519,7 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
         // request reflects what's on screen at call time, not a stale snapshot).
         Analyze = AppComposition.MakeAnalyzeSettingsViewModel(
             new WindowsPowerInfo(),
-            isSignedIn: () => CanUseFeatures,
+            canUseFeatures: () => CanUseFeatures,
             deviceId: () => Auth.ActivatedDeviceId,
             optimizerSelection: () => Optimizer is { } o
                 ? new OptimizerSelection(o.SelectedConnectionType, o.SelectedMode, o.SelectedPppoe,

@@ -261,7 +261,7 @@ public sealed partial class MonitorPopupWindow : Window
     {
         var wifi = _viewModel.WifiDetails;
 
-        if (_viewModel.PrimaryLinkKind == PrimaryLinkKind.Ethernet)
+        if (_viewModel.PrimaryLinkKind == PrimaryLinkKind.Wired)
         {
             NetworkHeader.Text = "Network";
             SignalText.Text = string.IsNullOrWhiteSpace(_viewModel.PrimaryAdapterName)

@@ -195,6 +195,13 @@ public sealed partial class DashboardPage : UserControl
         : Res("SCSurface3Brush");
 
     /// <summary>
+    /// The grade shows only when idle and both the idle and the loaded latency are known.
+    /// </summary>
+    private static bool ShowGrade(double? livePingMs, double? liveLoadedRttMs, bool isRunning, MeasurementHistoryEntry? latestResult) =>
+        !isRunning && ResolvedPingMs(livePingMs, isRunning, latestResult) is not null
+        && ResolvedLoadedRttMs(liveLoadedRttMs, isRunning, latestResult) is not null;
+
+    /// <summary>
     /// Exactly one of the grade view and the "Ready" text shows when idle. While running, neither
     /// does.
     /// </summary>

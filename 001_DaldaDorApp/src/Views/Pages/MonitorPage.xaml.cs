@@ -238,7 +238,7 @@ public sealed partial class MonitorPage : UserControl
         var licensed = _isLicensed();
 
         var details = viewModel.WifiDetails;
-        if (viewModel.PrimaryLinkKind == PrimaryLinkKind.Ethernet)
+        if (viewModel.PrimaryLinkKind == PrimaryLinkKind.Wired)
         {
             // Name only - Ethernet has no SSID, signal or radio details to show.
             LinkText.Text = string.IsNullOrWhiteSpace(viewModel.PrimaryAdapterName)
@@ -379,13 +379,13 @@ public sealed partial class MonitorPage : UserControl
         SetVisible(OutagesLocked, state == OutageListState.Locked);
         OutageHint.Text = state switch
         {
-            OutageListState.MonitoringOff => "Turn on the health check to record outages.",
+            OutageListState.HealthCheckOff => "Turn on the health check to record outages.",
             OutageListState.Empty => "No outages in the last 30 days while monitoring was on.",
             _ => string.Empty,
         };
         SetVisible(OutageHint, OutageHint.Text.Length > 0);
 
-        if (state != OutageListState.Shown)
+        if (state != OutageListState.List)
         {
             OutageList.Children.Clear();
             _lastOutageRows = null;
@@ -569,14 +569,14 @@ public sealed partial class MonitorPage : UserControl
                 To: DateTimeOffset.FromUnixTimeSeconds(range.To),
                 Now: now,
                 Hourly: hourly,
-                SpeedBuckets: hourly ? Array.Empty<SpeedBucket>() : viewModel.GetSpeedBuckets(),
-                HealthPoints: hourly ? Array.Empty<HealthPoint>() : viewModel.GetHealthPoints(),
+                MinuteBuckets: hourly ? Array.Empty<SpeedBucket>() : viewModel.GetSpeedBuckets(),
+                Health: hourly ? Array.Empty<HealthPoint>() : viewModel.GetHealthPoints(),
                 ProbeIntervalSeconds: viewModel.ProbeIntervalSeconds,
-                HourRows: viewModel.GetReportHours(),
+                Hours: viewModel.GetReportHours(),
                 Outages: viewModel.GetOutages(),
                 SpeedTests: AppComposition.LoadReportSpeedTests(),
                 Zone: TimeZoneInfo.Local,
-                Version: AppInfo.Version));
+                AppVersion: AppInfo.Version));
 
             // Old lines are removed first, so a new selection never mixes with the previous one.
             StatsLines.Children.Clear();
@@ -815,14 +815,14 @@ public sealed partial class MonitorPage : UserControl
         var now = DateTimeOffset.UtcNow;
         var version = AppInfo.Version;
         return OutageReportBuilder.Build(new OutageReportInput(
-            From: now.AddDays(-_reportDays),
-            To: now,
+            PeriodStart: now.AddDays(-_reportDays),
+            PeriodEnd: now,
             Now: now,
             Outages: viewModel.GetOutages(),
-            HourRows: viewModel.GetReportHours(),
+            Hours: viewModel.GetReportHours(),
             SpeedTests: AppComposition.LoadReportSpeedTests(),
             Zone: TimeZoneInfo.Local,
-            Version: version));
+            AppVersion: version));
     }
 
     private void ShowReportStatus(string text)

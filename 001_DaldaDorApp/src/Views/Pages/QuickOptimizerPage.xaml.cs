@@ -286,7 +286,7 @@ public sealed partial class QuickOptimizerPage : UserControl
         if (current is { } c && recommended is { } r)
         {
             RecommendedMtuRow.TagText = c == r ? "Optimal" : "Will change";
-            RecommendedMtuRow.TagTone = c == r ? PillTone.Accent : PillTone.Warning;
+            RecommendedMtuRow.TagTone = c == r ? PillTone.Blue : PillTone.Amber;
         }
         else
         {
@@ -335,6 +335,32 @@ public sealed partial class QuickOptimizerPage : UserControl
         // refreshed here as well.
         RefreshBusyAndMessages(Optimizer);
         RefreshFlow();
+    }
+
+    /// The stepper's main button, its caption and the instruction line, worked out by
+    /// OptimizerFlow from the current step and the model's state.
+    private void RefreshFlow()
+    {
+        var vm = Optimizer;
+        var step = StepperControl.CurrentIndex;
+        var detecting = vm?.IsDetectingConnection == true;
+        var hasConnectionChoices = vm?.ConnectionTypeOptions.Count > 0;
+        var canGoNext = vm is not null && OptimizerFlow.CanGoNext(step, detecting, hasConnectionChoices,
+            vm.OptimizationModeOptions.Count > 0, vm.SelectedConnectionType is not null, vm.SelectedMode is not null);
+        var main = OptimizerFlow.MainButton(step, canGoNext,
+            canCalculate: vm is not null && !detecting && vm.SelectedConnectionType is not null && vm.SelectedMode is not null,
+            isCalculating: vm?.IsCalculating == true,
+            hasParameters: vm?.Parameters is not null,
+            isCalculationCurrent: vm?.IsCalculationCurrent == true,
+            isApplying: vm?.IsApplying == true,
+            isApplied: IsApplied,
+            canApply: IsApplyEnabled);
+        _mainAction = main.Action;
+        StepperControl.MainText = main.Label;
+        StepperControl.IsMainEnabled = main.IsEnabled;
+        StepperControl.InstructionText = OptimizerFlow.Instruction(step, detecting, hasConnectionChoices, main.Action);
+        // Starting over is offered once there is a calculation to drop.
+        StepperControl.SecondaryText = vm?.Parameters is not null ? "Start over" : null;
     }
 
     // ------------------------------------------------------ surface → model

@@ -63,7 +63,7 @@ public sealed partial class ToolsPage : UserControl
 
     public static readonly DependencyProperty RestoreCheckStateProperty =
         DependencyProperty.Register(nameof(RestoreCheckState), typeof(RestoreState), typeof(ToolsPage),
-            new PropertyMetadata(RestoreState.NotChecked, (d, _) => ((ToolsPage)d).UpdateRestore()));
+            new PropertyMetadata(RestoreState.NothingToRestore, (d, _) => ((ToolsPage)d).UpdateRestore()));
 
     public static readonly DependencyProperty CanRestoreProperty =
         DependencyProperty.Register(nameof(CanRestore), typeof(bool), typeof(ToolsPage),
@@ -101,8 +101,8 @@ public sealed partial class ToolsPage : UserControl
         RestoreResultBar.Severity = summary.Severity switch
         {
             RestoreSeverity.Success => InfoBarSeverity.Success,
-            RestoreSeverity.NeedsEnvironment => InfoBarSeverity.Informational,
-            RestoreSeverity.Blocked => InfoBarSeverity.Warning,
+            RestoreSeverity.Info => InfoBarSeverity.Informational,
+            RestoreSeverity.Warning => InfoBarSeverity.Warning,
             _ => InfoBarSeverity.Error,
         };
         RestoreResultBar.IsOpen = true;
