@@ -41,11 +41,11 @@ public sealed class MonitorShell
         shell.MonitorPageControl.Initialize(monitor, _settings, () => shell.CanUseFeatures, _notifier,
             new LaunchAtLoginService(new LaunchAtLoginRegistry(), Environment.ProcessPath));
 
-        monitor.QuickOptimizerRequested += (_, _) =>
+        monitor.QuickOptimizerRequested += (choices, link) =>
         {
             _popup?.HidePopup();
             ShowMainWindow();
-            shell.ShowQuickOptimizer(AppComposition.SavedChoicesForCurrentNetwork(), monitor.PrimaryLinkKind);
+            shell.ShowQuickOptimizer(choices, link);
         };
         shell.OptimizerApplied += (_, choices) => AppComposition.TrySaveOptimizerChoices(choices);
         shell.TrayPinTipControl.Dismissed += (_, _) => _settings.Update(s => s with { PinTipDismissed = true });
@@ -180,6 +180,7 @@ public sealed class MonitorShell
 
     private void Shutdown()
     {
+        _monitor?.Dispose();
         _popup?.Close();
         _popup = null;
         _tray?.Dispose();
