@@ -7,8 +7,8 @@ public sealed class RealScheduledTaskRunner : IScheduledTaskRunner
 {
     public void Run(string taskName)
     {
-        // The second FindTask argument asks for the task to be searched under the highest
-        // available rights, the same way the setup checks for it.
+        // The second FindTask argument searches every task folder, the same way the setup checks
+        // for it.
         using var service = TaskService.Instance;
         var task = service.FindTask(taskName, true)
             ?? throw new InvalidOperationException("scheduled task \"" + taskName + "\" is not registered yet — elevation setup hasn't run");

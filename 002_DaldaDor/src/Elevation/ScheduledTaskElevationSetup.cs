@@ -35,7 +35,7 @@ public sealed class ScheduledTaskElevationSetup
     {
         using var service = TaskService.Instance;
         var definitions = new[] { ApplyTaskName, RestoreTaskName }
-            .Select(name => service.FindTask(name, highestAvailable: true)?.Definition)
+            .Select(name => service.FindTask(name, searchAllFolders: true)?.Definition)
             .ToList();
         var actions = definitions
             .Select(definition => definition?.Actions.OfType<ExecAction>().FirstOrDefault())
@@ -62,9 +62,10 @@ public sealed class ScheduledTaskElevationSetup
     /// <remarks>
     /// Must run with administrator rights. Refuses when the launcher is missing next to the Agent
     /// and, unless <paramref name="requireTrustedFolder"/> is false, first has the Agent's folder
-    /// made admin-only.
+    /// made admin-only. With <paramref name="startup"/>, the apply task also reruns the last request
+    /// when the machine starts.
     /// </remarks>
-    public void Register(string agentExecutablePath, bool requireTrustedFolder = true)
+    public void Register(string agentExecutablePath, bool requireTrustedFolder = true, bool startup = false)
     {
         if (!File.Exists(ElevationTaskAction.LauncherPath(agentExecutablePath)))
             throw new FileNotFoundException(
@@ -79,8 +80,8 @@ public sealed class ScheduledTaskElevationSetup
         using var service = TaskService.Instance;
         // Registering under an existing name replaces that task, so running this again updates
         // both tasks.
-        RegisterOne(service, ApplyTaskName, agentExecutablePath, "apply", ElevatedPaths.ApplyRequestPath);
-        RegisterOne(service, RestoreTaskName, agentExecutablePath, "restore", null);
+        RegisterOne(service, ApplyTaskName, agentExecutablePath, "apply", ElevatedPaths.ApplyRequestPath, startup);
+        RegisterOne(service, RestoreTaskName, agentExecutablePath, "restore", null, false);
     }
 
     private static void RegisterOne(
@@ -88,11 +89,15 @@ public sealed class ScheduledTaskElevationSetup
         string taskName,
         string agentExecutablePath,
         string command,
-        string requestPath)
+        string requestPath,
+        bool startup)
     {
         var definition = taskService.NewTask();
         definition.RegistrationInfo.Description =
-            "DaldaDor elevated helper — " + command + " (run on demand only, never scheduled)";
+            "DaldaDor elevated helper — " + command + (startup ? " (run on demand and when the machine starts)" : " (run on demand only, never scheduled)");
+        // The delay lets the adapters come up before the request's MTU is applied to one of them.
+        if (startup)
+            definition.Triggers.Add(new BootTrigger { Delay = TimeSpan.FromMinutes(1) });
         definition.Principal.RunLevel = TaskRunLevel.Highest;
         // S4U runs the task as this account without a stored password and without a visible
         // window, so the account that registers the tasks is the one that runs them.
