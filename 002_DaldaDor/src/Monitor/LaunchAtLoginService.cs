@@ -3,9 +3,9 @@ using DaldaDor.Elevation;
 namespace DaldaDor.Monitor;
 
 /// <summary>
-/// "Start with Windows" is an elevated scheduled task, not an HKCU Run
-/// value: per-user Run starts DaldaDor at every logon, and on a shared
-/// device the UAC prompt lands in front of whichever account logs in first.
+/// "Start with Windows": the stored start command (the app's store is the
+/// current user's Run value named <see cref="ValueName"/>), written only
+/// for an installed copy.
 /// </summary>
 public sealed class LaunchAtLoginService
 {
@@ -36,7 +36,7 @@ public sealed class LaunchAtLoginService
             try
             {
                 // Enabled only when the stored command matches this copy's exact command, ignoring
-                // case; a task naming another path reads as disabled.
+                // case; a command naming another path reads as disabled.
                 return Command is { } command
                     && string.Equals(_store.Read(), command, StringComparison.OrdinalIgnoreCase);
             }
@@ -51,8 +51,8 @@ public sealed class LaunchAtLoginService
 
     /// <summary>
     /// Moving DaldaDor.exe (a portable copy, a rebuilt folder) leaves the
-    /// task pointing at a path that no longer exists, and it silently never
-    /// starts again. Rewrite the task when it still names another copy.
+    /// command pointing at a path that no longer exists, and it silently never
+    /// starts again. Rewrite the command when it still names another copy.
     /// </summary>
     public bool RepairIfStale()
     {
@@ -66,7 +66,7 @@ public sealed class LaunchAtLoginService
         {
             var existing = _store.Read();
             // Leaves it alone when nothing is registered (the person never opted in) or when the
-            // task already names this executable.
+            // command already names this executable.
             if (string.IsNullOrWhiteSpace(existing) || ExecutablePaths.Same(existing, _processPath))
             {
                 return false;
@@ -113,7 +113,7 @@ public sealed class LaunchAtLoginService
     /// Debug and Release builds live in bin/ or obj/ of the source tree and
     /// disappear on clean or rebuild, so Start with Windows must refuse to
     /// register them. Registering bin\Debug from a development machine onto a
-    /// shared PC would orphan the task after the next rebuild.
+    /// shared PC would orphan the command after the next rebuild.
     /// </summary>
     public static bool IsInstalledPath(string? path)
     {
