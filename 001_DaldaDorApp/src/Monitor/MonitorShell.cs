@@ -135,6 +135,8 @@ public sealed class MonitorShell
             _popup?.HidePopup();
             _tray.Dispose();
             _tray = null;
+            // Without the icon a window hidden in the tray has no way back, so it shows again.
+            if (!_window.AppWindow.IsVisible) ShowMainWindow();
         }
         TrayIconShown = _tray is not null;
 
