@@ -143,6 +143,12 @@ public sealed class MeasurementTests : IDisposable
     [Fact]
     public async Task HistoryLoadsAndClears()
     {
+        var vm = await ViewModelAsync(null);
+        // A damaged file reads as no history, and the next entry replaces it.
+        File.WriteAllText(Path.Combine(_dir, "history.json"), "[{");
+        vm.LoadHistory();
+        Assert.Empty(vm.HistoryEntries);
+
         var store = History();
         foreach (var mbps in new[] { 100.0, 200.0 })
         {
@@ -152,7 +158,6 @@ public sealed class MeasurementTests : IDisposable
                 Metrics = new MeasurementMetrics { DownloadMbps = mbps, UploadMbps = 10, IdleRttMs = 20, LoadedRttMs = 50 },
             });
         }
-        var vm = await ViewModelAsync(null);
 
         vm.LoadHistory();
         Assert.Equal(2, vm.HistoryEntries.Count);

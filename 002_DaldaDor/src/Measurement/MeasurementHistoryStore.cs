@@ -13,13 +13,20 @@ public sealed class MeasurementHistoryStore
     public MeasurementHistoryStore(string? filePath = null)
         => _path = filePath ?? Path.Combine(AppSupport.Directory, "measurement-history.json");
 
-    /// <summary>Every stored run; empty when nothing was stored yet. A file that can't be read
-    /// throws (IOException, JsonException).</summary>
+    /// <summary>Every stored run; empty when nothing was stored yet or the file is damaged, as the
+    /// monitor's history reads. A file that can't be read throws IOException.</summary>
     public IReadOnlyList<MeasurementHistoryEntry> LoadAll()
     {
         if (!File.Exists(_path)) return Array.Empty<MeasurementHistoryEntry>();
-        return JsonSerializer.Deserialize<List<MeasurementHistoryEntry>>(File.ReadAllText(_path), ApiClient.JsonOptions)
-            ?? [];
+        try
+        {
+            return JsonSerializer.Deserialize<List<MeasurementHistoryEntry>>(File.ReadAllText(_path), ApiClient.JsonOptions)
+                ?? [];
+        }
+        catch (JsonException)
+        {
+            return [];
+        }
     }
 
     /// <summary>Adds the report, stamped with the current time, and rewrites the file through a
