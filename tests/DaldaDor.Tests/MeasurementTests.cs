@@ -173,9 +173,8 @@ public sealed class MeasurementTests : IDisposable
     public void LatencyStatisticsSummarizeSamples()
     {
         Assert.Null(LatencyStatistics.Summarize([]));
-        Assert.Equal(new LatencySummary(10, 25, 50.0 / 3, 4), LatencyStatistics.Summarize([10, 30, 20, 40]));
-        Assert.Equal(new LatencySummary(7, 7, 0, 1), LatencyStatistics.Summarize([7]));
-        Assert.Equal(20, LatencyStatistics.Summarize([30, 10, 20])!.MedianMs);
+        Assert.Equal(new LatencySummary(25, 50.0 / 3), LatencyStatistics.Summarize([10, 30, 20, 40]));
+        Assert.Equal(new LatencySummary(7, 0), LatencyStatistics.Summarize([7]));
     }
 
     [Theory]

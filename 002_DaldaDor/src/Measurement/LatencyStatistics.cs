@@ -6,8 +6,8 @@ namespace DaldaDor.Measurement;
 public static class LatencyStatistics
 {
     /// <summary>
-    /// Lowest and median of the samples, and jitter as the mean absolute change between
-    /// consecutive samples (in the order taken). Null when there are no samples.
+    /// Median of the samples, and jitter as the mean absolute change between consecutive samples
+    /// (in the order taken). Null when there are no samples.
     /// </summary>
     public static LatencySummary? Summarize(List<double> samplesMs)
     {
@@ -18,6 +18,6 @@ public static class LatencyStatistics
         var median = sorted.Length % 2 == 1 ? sorted[mid] : (sorted[mid - 1] + sorted[mid]) / 2;
         var jitter = samplesMs.Count < 2 ? 0
             : samplesMs.Zip(samplesMs.Skip(1), (a, b) => Math.Abs(b - a)).Average();
-        return new LatencySummary(sorted[0], median, jitter, samplesMs.Count);
+        return new LatencySummary(median, jitter);
     }
 }

@@ -2,8 +2,8 @@ using DaldaDor.Api;
 
 namespace DaldaDor.Measurement;
 
-/// <summary>Round-trip samples summarised: lowest, median, jitter (mean change between samples) and count.</summary>
-public sealed record LatencySummary(double MinMs, double MedianMs, double JitterMs, int Samples);
+/// <summary>Round-trip samples summarised: the median and the jitter (mean change between samples).</summary>
+public sealed record LatencySummary(double MedianMs, double JitterMs);
 
 /// <summary>One finished speed test as kept in the local history.</summary>
 public sealed record MeasurementHistoryEntry(DateTimeOffset Timestamp, MeasurementReport Report);

@@ -520,8 +520,8 @@ public sealed partial class OptimizerViewModel : ObservableObject
         // straight onto an active connection is what disconnects it.
         if (SelectedAdapter is null || skipMtu)
         {
-            // Removing the MTU rows here and naming the mechanism in Skip below keep the request
-            // and the signed document consistent about the MTU being left out.
+            // Removing the MTU rows here and naming the mechanism in SkipMechanismIds below keep the
+            // request and the signed document consistent about the MTU being left out.
             settings = [.. settings.Where(s => s.Mechanism != "windows.netipinterface")];
         }
         // Reached when license-skipped fields and the MTU filter together leave no settings. The
