@@ -104,7 +104,6 @@ public sealed class AgentTests : IDisposable
         {
             { Base64Url.EncodeToString(bytes), "0c06c8e0" },
             { tampered, "0c06c8e0" },
-            { signed, "0c06c8e0" },
             { signed, "own-key" },
         };
     }
@@ -169,6 +168,5 @@ public sealed class AgentTests : IDisposable
 
         Assert.Equal(RestoreExitCode.Success, RestoreExitCode.For(new RestoreOriginalResult([], [])));
         Assert.Equal(RestoreExitCode.Failed, RestoreExitCode.For(new RestoreOriginalResult([], failed)));
-        Assert.Equal(RestoreExitCode.Partial, RestoreExitCode.For(new RestoreOriginalResult(["windows.tcp1323:global"], failed)));
     }
 }

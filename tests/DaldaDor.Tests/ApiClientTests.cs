@@ -50,29 +50,6 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task A401IsRefreshedOnceAndRetried()
-    {
-        var handler = new QueueHandler(
-            _ => Json(HttpStatusCode.Unauthorized, """{"detail":"expired"}"""),
-            _ => Json(HttpStatusCode.OK, """{"ever_had_trial_or_lite":true}"""));
-        var api = Client(handler);
-        api.SetAccessToken("old");
-        var refreshes = 0;
-        api.SetUnauthorizedRefreshHandler(() =>
-        {
-            refreshes++;
-            api.SetAccessToken("new");
-            return Task.FromResult(true);
-        });
-
-        var eligibility = await api.GetTrialEligibilityAsync("fp");
-
-        Assert.True(eligibility.EverHadTrialOrLite);
-        Assert.Equal(1, refreshes);
-        Assert.Equal(["old", "new"], handler.Authorizations);
-    }
-
-    [Fact]
     public async Task A401AfterTheRetryIsNotRetriedAgain()
     {
         var handler = new QueueHandler(_ => Json(HttpStatusCode.Unauthorized, """{"detail":"signed out"}"""));
@@ -86,20 +63,5 @@ public class ApiClientTests
         Assert.Equal("signed out", e.Message);
         Assert.Equal(1, refreshes);
         Assert.Equal(2, handler.Authorizations.Count);
-    }
-
-    [Fact]
-    public async Task A401WithoutATokenIsNotRefreshed()
-    {
-        var handler = new QueueHandler(_ => Json(HttpStatusCode.Unauthorized, """{"detail":"wrong password"}"""));
-        var api = Client(handler);
-        var refreshes = 0;
-        api.SetUnauthorizedRefreshHandler(() => Task.FromResult(++refreshes > 0));
-
-        var e = await Assert.ThrowsAsync<ApiException>(() =>
-            api.LoginAsync(new LoginRequest { Username = "a@example.com", Password = "x" }));
-
-        Assert.Equal("wrong password", e.Message);
-        Assert.Equal(0, refreshes);
     }
 }

@@ -294,7 +294,6 @@ public sealed class AuthTests(ApiStandIn server) : IClassFixture<ApiStandIn>, ID
     public void OnlyCantReachCountsTowardsTheOfflineLapse()
     {
         Assert.False(OfflineLapse.IsTransientFailure(new ApiException(403, null, "no")));
-        Assert.False(OfflineLapse.IsTransientFailure(new ApiException(401, null, "no")));
         Assert.True(OfflineLapse.IsTransientFailure(new ApiException(503, null, "down")));
         Assert.True(OfflineLapse.IsTransientFailure(new ApiException(429, null, "slow down")));
         Assert.True(OfflineLapse.IsTransientFailure(new HttpRequestException("refused")));

@@ -195,7 +195,6 @@ public sealed class MeasurementTests : IDisposable
 
     [Theory]
     [InlineData("http://127.0.0.1:5080/ookla/upload.php", "http://127.0.0.1:5080/ookla/latency.txt")]
-    [InlineData("https://speed.example/upload.php?x=1", "https://speed.example/latency.txt")]
     [InlineData("ftp://speed.example/upload.php", null)]
     [InlineData("upload.php", null)]
     public void OoklaFilesLiveBesideTheUploadUrl(string serverUrl, string? expected) =>

@@ -12,10 +12,10 @@ public class SignedEnvelopeTests
     private static readonly Key SigningKey = Key.Create(SignatureAlgorithm.Ed25519);
     private static byte[] PublicKey => SigningKey.PublicKey.Export(KeyBlobFormat.RawPublicKey);
 
-    private static string Sign(string json, Key? key = null)
+    private static string Sign(string json)
     {
         var payload = Encoding.UTF8.GetBytes(json);
-        var signature = SignatureAlgorithm.Ed25519.Sign(key ?? SigningKey, payload);
+        var signature = SignatureAlgorithm.Ed25519.Sign(SigningKey, payload);
         return Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(signature);
     }
 
@@ -29,16 +29,11 @@ public class SignedEnvelopeTests
 
     public static TheoryData<string, string> Rejected()
     {
-        var good = Sign("""{"name":"quick"}""");
-        var signature = good.Split('.')[1];
-        var other = Key.Create(SignatureAlgorithm.Ed25519);
+        // A wrong segment count and a signature that does not match are refused through the
+        // Agent's planner (AgentTests).
         return new()
         {
-            { good.Split('.')[0], "segment" },
-            { good + ".extra", "segment" },
-            { "***." + signature, "base64url" },
-            { Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"name":"tampered"}""")) + "." + signature, "does not match" },
-            { Sign("""{"name":"quick"}""", other), "does not match" },
+            { "***." + Sign("""{"name":"quick"}""").Split('.')[1], "base64url" },
             { Sign("null"), "null" },
             { Sign("[1,2"), "not valid" },
         };
