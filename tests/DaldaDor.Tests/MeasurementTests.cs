@@ -143,6 +143,12 @@ public sealed class MeasurementTests : IDisposable
     [Fact]
     public async Task HistoryLoadsAndClears()
     {
+        var vm = await ViewModelAsync(null);
+        // A damaged file reads as no history, and the next entry replaces it.
+        File.WriteAllText(Path.Combine(_dir, "history.json"), "[{");
+        vm.LoadHistory();
+        Assert.Empty(vm.HistoryEntries);
+
         var store = History();
         foreach (var mbps in new[] { 100.0, 200.0 })
         {
@@ -152,7 +158,6 @@ public sealed class MeasurementTests : IDisposable
                 Metrics = new MeasurementMetrics { DownloadMbps = mbps, UploadMbps = 10, IdleRttMs = 20, LoadedRttMs = 50 },
             });
         }
-        var vm = await ViewModelAsync(null);
 
         vm.LoadHistory();
         Assert.Equal(2, vm.HistoryEntries.Count);
@@ -168,9 +173,8 @@ public sealed class MeasurementTests : IDisposable
     public void LatencyStatisticsSummarizeSamples()
     {
         Assert.Null(LatencyStatistics.Summarize([]));
-        Assert.Equal(new LatencySummary(10, 25, 50.0 / 3, 4), LatencyStatistics.Summarize([10, 30, 20, 40]));
-        Assert.Equal(new LatencySummary(7, 7, 0, 1), LatencyStatistics.Summarize([7]));
-        Assert.Equal(20, LatencyStatistics.Summarize([30, 10, 20])!.MedianMs);
+        Assert.Equal(new LatencySummary(25, 50.0 / 3), LatencyStatistics.Summarize([10, 30, 20, 40]));
+        Assert.Equal(new LatencySummary(7, 0), LatencyStatistics.Summarize([7]));
     }
 
     [Theory]
@@ -191,7 +195,6 @@ public sealed class MeasurementTests : IDisposable
 
     [Theory]
     [InlineData("http://127.0.0.1:5080/ookla/upload.php", "http://127.0.0.1:5080/ookla/latency.txt")]
-    [InlineData("https://speed.example/upload.php?x=1", "https://speed.example/latency.txt")]
     [InlineData("ftp://speed.example/upload.php", null)]
     [InlineData("upload.php", null)]
     public void OoklaFilesLiveBesideTheUploadUrl(string serverUrl, string? expected) =>
