@@ -161,6 +161,36 @@ public sealed class AgentTests : IDisposable
         Assert.Equal(BaselineCheck.CouldNotCheck, await service.CheckAsync(_dryRun));
     }
 
+    private sealed class Tasks(Action<string> run) : IScheduledTaskRunner
+    {
+        public void Run(string taskName) => run(taskName);
+    }
+
+    private ScheduledTaskElevatedLauncher Launcher(Action<string> run) => new(new Tasks(run), TimeSpan.FromSeconds(5),
+        _data.LogFile("request.json"), _data.ApplyResultFile("S-1"), _data.RestoreResultFile("S-1"), _data, verifyDataFolder: false);
+
+    [Fact]
+    public async Task ARestoreLeavesNoApplyRequestForTheBootRunToReapply()
+    {
+        // An earlier apply left its request where the machine-start run of the apply task reads it.
+        File.WriteAllText(_data.LogFile("request.json"), "{}");
+        Directory.CreateDirectory(_data.ResultsDirectory);
+        var launcher = Launcher(_ => File.WriteAllText(_data.RestoreResultFile("S-1"), "{\"restored\":[],\"failed\":[]}"));
+
+        var result = await launcher.RunAsync();
+
+        Assert.False(result.NotRun);
+        Assert.False(File.Exists(_data.LogFile("request.json")));
+    }
+
+    [Fact]
+    public async Task ARestoreTaskThatCantStartIsNotRun()
+    {
+        var result = await Launcher(_ => throw new InvalidOperationException("task missing")).RunAsync();
+
+        Assert.True(result.NotRun);
+    }
+
     [Fact]
     public void RestoreExitCodeTellsDoneFromFailedFromPartial()
     {

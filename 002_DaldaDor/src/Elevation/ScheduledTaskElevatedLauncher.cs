@@ -64,6 +64,9 @@ public sealed class ScheduledTaskElevatedLauncher : IElevatedApplyLauncher, IEle
 
     public async Task<RestoreOriginalResult> RunAsync(CancellationToken ct = default)
     {
+        // The apply task also runs at machine start and re-applies any stored request, so the
+        // request goes before the restore starts; a later apply writes a new one.
+        TryDelete(_applyRequestPath);
         TryDelete(_restoreResultPath);
         var startedAt = DateTime.UtcNow;
 
@@ -72,7 +75,7 @@ public sealed class ScheduledTaskElevatedLauncher : IElevatedApplyLauncher, IEle
         catch (Exception ex)
         {
             return new RestoreOriginalResult(Array.Empty<string>(),
-                new[] { new FailedRestore("(all)", "could not start the elevated restore task: " + ex.Message) }, PostTransaction: true);
+                new[] { new FailedRestore("(all)", "could not start the elevated restore task: " + ex.Message) }, NotRun: true, PostTransaction: true);
         }
 
         return await WaitForResultAsync(_restoreResultPath, startedAt, ct,
