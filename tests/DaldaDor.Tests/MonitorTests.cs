@@ -260,6 +260,22 @@ public sealed class MonitorTests : IDisposable
     }
 
     [Fact]
+    public void AnIntervalsSecondsLandInTheMinutesThatHoldThem()
+    {
+        var recorder = new MonitorHistoryRecorder();
+        recorder.RecordInterval(1000, 100, DateTimeOffset.FromUnixTimeSeconds(50), DateTimeOffset.FromUnixTimeSeconds(130));
+
+        Assert.Equal([(0L, 10), (60L, 60), (120L, 10)], recorder.SpeedBuckets.Select(b => (b.T, b.N)));
+    }
+
+    [Fact]
+    public void PercentagesRoundDownYetExactOnesPrintAsThemselves()
+    {
+        // 1 - 0.32 is 0.6799999999999999 in binary, an availability of exactly 68 %.
+        Assert.Equal(("68%", "99.99%"), (OutageReportRenderer.Percent(1 - 0.32), OutageReportRenderer.Percent(0.99999)));
+    }
+
+    [Fact]
     public void AnOutageReportRendersAsTextHtmlAndCsv()
     {
         var zone = TimeZoneInfo.CreateCustomTimeZone("Test", TimeSpan.FromHours(2), "Test", "Test");

@@ -134,8 +134,8 @@ public sealed class MonitorHistoryRecorder
         // 60 and 10 in slot 120.
         for (var s = f + 1; s <= t;)
         {
-            var slot = FloorTo(s, 60);
-            var slotEnd = Math.Min(t, slot + 59);
+            var slot = FloorTo(s - 1, 60);
+            var slotEnd = Math.Min(t, slot + 60);
             Accumulate(slot, d, u, (int)(slotEnd - s + 1));
             s = slotEnd + 1;
         }

@@ -36,10 +36,11 @@ public static class OutageReportRenderer
 
     /// <summary>
     /// A fraction as a percentage with up to two decimals, "-" when unknown. Rounded down, so an
-    /// availability short of 100 % never reads as 100 %.
+    /// availability short of 100 % never reads as 100 %. The product is first rounded to nine
+    /// decimals, so a binary fraction's error ((1 - 0.32) * 10000 is 6799.999…) takes no hundredth off.
     /// </summary>
     public static string Percent(double? fraction) =>
-        fraction is { } f ? (Math.Floor(f * 10000) / 100).ToString("0.##", Invariant) + "%" : "-";
+        fraction is { } f ? (Math.Floor(Math.Round(f * 10000, 9)) / 100).ToString("0.##", Invariant) + "%" : "-";
 
     /// <summary>Which clock the times follow, e.g. "local time (UTC+02:00)".</summary>
     public static string Offset(TimeZoneInfo zone, DateTimeOffset now)
