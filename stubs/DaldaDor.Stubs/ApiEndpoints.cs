@@ -9,13 +9,13 @@ internal static class ApiEndpoints
     private const string NoLicence = "No licence is available from this stand-in.";
 
     /// <summary>Every auth request body in one shape; each endpoint reads the fields its caller sends.</summary>
-    private sealed record AuthBody(string? Email, string? Password, string? Username, string? RefreshToken,
-        string? Token, string? NewPassword);
+    private sealed record AuthBody(string? Email, string? Password, string? Username, string? RefreshToken);
+
+    private const string NoValidEmail = "A valid email address is required.";
 
     public static void Map(WebApplication app, StubState state, string provider, int chunkBytes, int parallelStreams)
     {
         var api = app.MapGroup("/api/v1");
-        api.MapGet("meta", () => new { Version = "1.0.0", MinSupportedClientVersion = "0.0.0", Build = "stand-in" });
         api.MapGet("measurement/config", (HttpRequest request) =>
         {
             var origin = StubServer.Origin(request);
@@ -34,7 +34,6 @@ internal static class ApiEndpoints
         api.MapPost("auth/register", (AuthBody b) => string.IsNullOrEmpty(b.Password)
             ? Problem(400, "A password is required.")
             : Register(state, b.Email, b.Password));
-        api.MapPost("auth/register-lite", (AuthBody b) => Register(state, b.Email, null));
         api.MapPost("auth/login", (AuthBody b) => state.Login(b.Username ?? b.Email, b.Password) is { } account
             ? Results.Ok(Tokens(state.Issue(account)))
             : Problem(401, "The email address or password is incorrect."));
@@ -46,20 +45,10 @@ internal static class ApiEndpoints
             state.Revoke(b.RefreshToken);
             return Results.NoContent();
         });
-        api.MapPost("auth/email/verify", (AuthBody b) => state.UseLink(b.Token, reset: false)
+        // Answers the same whether or not the account exists; the stand-in sends no mail.
+        api.MapPost("auth/password/reset-request", (AuthBody b) => IsEmail(b.Email)
             ? Results.NoContent()
-            : Problem(400, "This verification link is invalid or was already used."));
-        api.MapPost("auth/password/reset-request", (AuthBody b) =>
-        {
-            // Answers the same whether or not the account exists.
-            state.MailReset(b.Email);
-            return Results.NoContent();
-        });
-        api.MapPost("auth/password/reset", (AuthBody b) => string.IsNullOrEmpty(b.NewPassword)
-            ? Problem(400, "A new password is required.")
-            : state.UseLink(b.Token, reset: true, b.NewPassword)
-                ? Results.NoContent()
-                : Problem(400, "This reset link is invalid or was already used."));
+            : Problem(400, NoValidEmail));
 
         // Everything below needs a current access token.
         var signedIn = api.MapGroup("").AddEndpointFilter(async (context, next) =>
@@ -77,8 +66,8 @@ internal static class ApiEndpoints
         signedIn.MapGet("licenses", () => new { Items = Array.Empty<object>() });
         signedIn.MapPost("licenses/trial", () => Problem(403, NoLicence));
         signedIn.MapPost("licenses/{licenseId}/activate", () => Problem(403, NoLicence));
-        signedIn.MapGet("devices/trial-eligibility", (HttpContext c) =>
-            new { EverHadTrialOrLite = AccountOf(c).Lite, OtherAccountNotice = (string?)null });
+        // No trial is ever granted here, so no account has had one.
+        signedIn.MapGet("devices/trial-eligibility", () => new { EverHadTrialOrLite = false, OtherAccountNotice = (string?)null });
         signedIn.MapPost("devices/{deviceId}/heartbeat", () => Problem(403, NoLicence));
         signedIn.MapGet("optimize/quick-optimizer/options", ([FromQuery(Name = "detected_mtu")] int? detectedMtu) => new
         {
@@ -111,16 +100,19 @@ internal static class ApiEndpoints
         });
     }
 
-    private static IResult Register(StubState state, string? email, string? password)
+    private static IResult Register(StubState state, string? email, string password)
     {
-        if (email is null || !email.Contains('@'))
+        if (!IsEmail(email))
         {
-            return Problem(400, "A valid email address is required.");
+            return Problem(400, NoValidEmail);
         }
-        return state.Register(email.Trim(), password, lite: password is null) is { } account
+        return state.Register(email.Trim(), password) is { } account
             ? Results.Json(UserOf(account), statusCode: 201)
             : Problem(409, "An account with this email address already exists.");
     }
+
+    private static bool IsEmail([System.Diagnostics.CodeAnalysis.NotNullWhen(true)] string? email) =>
+        email is not null && email.Contains('@');
 
     private static object Tokens((string Access, string Refresh, StubAccount Account) t) =>
         new { AccessToken = t.Access, RefreshToken = t.Refresh, User = UserOf(t.Account) };

@@ -15,16 +15,9 @@ public sealed class StubState
     private readonly Dictionary<string, StubAccount> _accounts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, StubAccount> _access = [];
     private readonly Dictionary<string, StubAccount> _refresh = [];
-    private readonly Dictionary<string, (StubAccount Account, bool Reset)> _links = [];
 
     /// <summary>The raw JSON bodies posted to optimize/report, in arrival order.</summary>
     public ConcurrentQueue<string> Reports { get; } = new();
-
-    /// <summary>
-    /// The last link token "emailed" to each address (email verification on registration, or a
-    /// password reset), since the stand-in sends no mail.
-    /// </summary>
-    public ConcurrentDictionary<string, string> Mailbox { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Makes every access token issued so far unknown; refresh tokens stay valid.</summary>
     public void ExpireAccessTokens()
@@ -33,24 +26,21 @@ public sealed class StubState
     }
 
     /// <summary>Null when the address already has an account.</summary>
-    internal StubAccount? Register(string email, string? password, bool lite)
+    internal StubAccount? Register(string email, string password)
     {
         lock (_gate)
         {
             if (_accounts.ContainsKey(email)) return null;
-            var account = _accounts[email] = new StubAccount(NewToken(), email, DateTimeOffset.UtcNow, lite) { Password = password };
-            MailLink(account, reset: false);
-            return account;
+            return _accounts[email] = new StubAccount(NewToken(), email, DateTimeOffset.UtcNow, password);
         }
     }
 
-    /// <summary>Accepts the email address as the user name; an account without a password cannot sign in.</summary>
+    /// <summary>Accepts the email address as the user name.</summary>
     internal StubAccount? Login(string? name, string? password)
     {
         lock (_gate)
         {
-            return name is not null && _accounts.TryGetValue(name, out var a) && a.Password is not null
-                && a.Password == password ? a : null;
+            return name is not null && _accounts.TryGetValue(name, out var a) && a.Password == password ? a : null;
         }
     }
 
@@ -82,36 +72,8 @@ public sealed class StubState
         lock (_gate) return token is not null && _access.TryGetValue(token, out var a) ? a : null;
     }
 
-    internal void MailReset(string? email)
-    {
-        lock (_gate) if (email is not null && _accounts.TryGetValue(email, out var a)) MailLink(a, reset: true);
-    }
-
-    /// <summary>Spends a link token of the given kind; a reset link sets the new password.</summary>
-    internal bool UseLink(string? token, bool reset, string? newPassword = null)
-    {
-        lock (_gate)
-        {
-            if (token is null || !_links.TryGetValue(token, out var link) || link.Reset != reset) return false;
-            _links.Remove(token);
-            // Verifying only spends the link: sign-in does not wait for it here.
-            if (reset) link.Account.Password = newPassword;
-            return true;
-        }
-    }
-
-    private void MailLink(StubAccount account, bool reset)
-    {
-        var token = NewToken();
-        _links[token] = (account, reset);
-        Mailbox[account.Email] = token;
-    }
-
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
 }
 
-/// <summary>An account of the stand-in; Lite marks one made through register-lite (email only).</summary>
-internal sealed record StubAccount(string Id, string Email, DateTimeOffset CreatedAt, bool Lite)
-{
-    public string? Password { get; set; }
-}
+/// <summary>An account of the stand-in.</summary>
+internal sealed record StubAccount(string Id, string Email, DateTimeOffset CreatedAt, string Password);

@@ -209,18 +209,18 @@ public sealed class AuthTests(ApiStandIn server) : IClassFixture<ApiStandIn>, ID
     }
 
     [Fact]
-    public async Task APasswordResetRequestMailsALink()
+    public async Task APasswordResetRequestNeedsAValidEmailAndAnswersAlike()
     {
-        var vm = await SignedInAsync();
-        await vm.LogoutCommand.ExecuteAsync(null);
-        vm.Email = _email;
-        var verifyLink = server.State.Mailbox[_email];
+        var vm = ViewModel();
 
         await vm.RequestPasswordResetCommand.ExecuteAsync(null);
+        Assert.Equal("A valid email address is required.", vm.ErrorMessage);
 
+        // Known or not, a well-formed address gets the same answer.
+        vm.Email = _email;
+        await vm.RequestPasswordResetCommand.ExecuteAsync(null);
         Assert.Null(vm.ErrorMessage);
         Assert.Contains(_email, vm.StatusMessage);
-        Assert.NotEqual(verifyLink, server.State.Mailbox[_email]);
     }
 
     [Fact]
