@@ -55,6 +55,17 @@ public sealed class AuthTests(ApiStandIn server) : IClassFixture<ApiStandIn>, ID
         public void Launch(string url) => Urls.Add(url);
     }
 
+    /// <summary>Holds the licence list past the client's timeout, as a server that stopped
+    /// answering would.</summary>
+    private sealed class SilentLicenceList() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/licenses")) await Task.Delay(Timeout.Infinite, ct);
+            return await base.SendAsync(request, ct);
+        }
+    }
+
     private const string Secret = "correct horse";
     private readonly MemoryTokenStore _tokens = new();
     private readonly RecordingLauncher _browser = new();
@@ -64,18 +75,18 @@ public sealed class AuthTests(ApiStandIn server) : IClassFixture<ApiStandIn>, ID
     public void Dispose() => File.Delete(_activationFile);
 
     /// <summary>Made as AppComposition makes it: one client, the session as its 401 handler.</summary>
-    private AuthViewModel ViewModel(Uri? apiBase = null)
+    private AuthViewModel ViewModel(Uri? apiBase = null, HttpClient? http = null)
     {
-        var api = new ApiClient(apiBase ?? server.ApiBase);
+        var api = new ApiClient(apiBase ?? server.ApiBase, http);
         var device = new TestDevice();
         AuthSession session = new(api, _tokens, device);
         api.SetUnauthorizedRefreshHandler(() => session.RefreshAccessTokenIfPossibleAsync());
         return new AuthViewModel(session, new DeviceActivationService(api, device, new DeviceActivationStore(_activationFile)), _browser);
     }
 
-    private async Task<AuthViewModel> SignedInAsync()
+    private async Task<AuthViewModel> SignedInAsync(HttpClient? http = null)
     {
-        var vm = ViewModel();
+        var vm = ViewModel(http: http);
         vm.NewAccountEmail = _email;
         vm.NewAccountPassword = Secret;
         await vm.CreateAccountCommand.ExecuteAsync(null);
@@ -122,6 +133,18 @@ public sealed class AuthTests(ApiStandIn server) : IClassFixture<ApiStandIn>, ID
         Assert.False(vm.HasEligibleLicenses);
         Assert.Equal("No license on this computer yet.", vm.EffectiveLicenseIssueMessage);
         Assert.False(vm.IsBusy);
+    }
+
+    [Fact]
+    public async Task ALicenceListThatTimesOutIsALicenceCheckError()
+    {
+        using var http = new HttpClient(new SilentLicenceList()) { Timeout = TimeSpan.FromSeconds(1) };
+
+        var vm = await SignedInAsync(http);
+
+        Assert.True(vm.IsSignedIn);
+        Assert.Contains("HttpClient.Timeout", vm.LicenseCheckError);
+        Assert.False(vm.IsCheckingLicense);
     }
 
     [Fact]

@@ -29,7 +29,8 @@ public sealed class MeasurementTests : IDisposable
 
     /// <summary>Made as AppComposition.MakeMeasurementViewModel makes it, with the stores in a
     /// temporary folder and no VPN detection (a Windows call).</summary>
-    private async Task<MeasurementViewModel> ViewModelAsync(WebApplication? stub, bool signIn = false)
+    private async Task<MeasurementViewModel> ViewModelAsync(WebApplication? stub, bool signIn = false,
+        MeasurementHistoryStore? history = null)
     {
         // Without a stand-in the API is never reached.
         var api = new ApiClient(new Uri(stub?.BaseAddress() ?? new Uri("http://127.0.0.1:9/"), "api/v1/"));
@@ -39,7 +40,7 @@ public sealed class MeasurementTests : IDisposable
             var tokens = await api.LoginAsync(new LoginRequest { Username = "runner@example.test", Password = "secret" });
             api.SetAccessToken(tokens.AccessToken);
         }
-        return new MeasurementViewModel(History(), api, "device-1", "windows", "10.0.26100",
+        return new MeasurementViewModel(history ?? History(), api, "device-1", "windows", "10.0.26100",
             new ImmediateUiDispatcher(), new OoklaPreferredServerStore(Path.Combine(_dir, "ookla.json")));
     }
 
@@ -66,6 +67,22 @@ public sealed class MeasurementTests : IDisposable
             Assert.Single(stub.Services.GetRequiredService<StubState>().Reports), ApiClient.JsonOptions)!;
         Assert.Equal("device-1", submitted.DeviceId);
         Assert.Equal(metrics.DownloadMbps, submitted.Metrics.DownloadMbps);
+    }
+
+    [Fact]
+    public async Task AResultThatCantBeSavedIsSaidAndStillSubmitted()
+    {
+        await using var stub = await StartStubAsync("ndt7");
+        // A file where the history's folder should be fails the write, as a full disk would.
+        var blocked = Path.Combine(_dir, "blocked");
+        File.WriteAllText(blocked, "");
+        var vm = await ViewModelAsync(stub, signIn: true, new MeasurementHistoryStore(Path.Combine(blocked, "history.json")));
+
+        await vm.RunCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Couldn't save the result to the history: ", vm.ErrorMessage);
+        Assert.Empty(vm.HistoryEntries);
+        Assert.Single(stub.Services.GetRequiredService<StubState>().Reports);
     }
 
     [Fact]
@@ -104,10 +121,13 @@ public sealed class MeasurementTests : IDisposable
         Assert.Empty(vm.HistoryEntries);
     }
 
-    [Fact]
-    public async Task AServerThatStopsMidTestIsTheViewModelsError()
+    [Theory]
+    [InlineData("ookla", "Measurement failed: DaldaDor stand-in (127.0.0.1:")]
+    [InlineData("cloudflare", "Measurement failed: ")]
+    [InlineData("ndt7", "Measurement failed: ")]
+    public async Task AServerThatStopsMidTestIsTheViewModelsError(string provider, string error)
     {
-        var stub = await StartStubAsync("ookla");
+        var stub = await StartStubAsync(provider);
         var vm = await ViewModelAsync(stub);
         var downloading = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         vm.PropertyChanged += (_, _) =>
@@ -122,7 +142,7 @@ public sealed class MeasurementTests : IDisposable
         await run.WaitAsync(TimeSpan.FromSeconds(30));
         await stub.DisposeAsync();
 
-        Assert.StartsWith("Measurement failed: DaldaDor stand-in (127.0.0.1:", vm.ErrorMessage);
+        Assert.StartsWith(error, vm.ErrorMessage);
         Assert.False(vm.IsRunning);
         Assert.Empty(vm.HistoryEntries);
     }

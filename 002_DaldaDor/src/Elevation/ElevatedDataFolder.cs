@@ -69,8 +69,14 @@ public sealed class ElevatedDataFolder
     public string BaselineFile => Path.Combine(BaselineDirectory, BaselineFileName);
 
     /// <summary>SID of the account currently running.</summary>
-    public static string CurrentUserSid =>
-        WindowsIdentity.GetCurrent().User!.Value;
+    public static string CurrentUserSid
+    {
+        get
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            return identity.User!.Value;
+        }
+    }
 
     /// <summary>
     /// Per-user apply result. Keyed by SID so a user's stale successful result can

@@ -19,8 +19,10 @@ public static class OoklaServerPing
         // exception.
         var url = OoklaThroughputTester.DerivedUrl(server.Url, "latency.txt");
         if (url is null) return null;
-        // With no client passed in, a new HttpClient is built for this probe alone.
-        var client = http ?? new HttpClient();
+        // With no client passed in, a new HttpClient is built for this probe alone and disposed
+        // after it.
+        using var owned = http is null ? new HttpClient() : null;
+        var client = http ?? owned!;
         // Linked to the caller's token so that outside cancellation still reaches the request,
         // while the 3 s bound stays local to this probe.
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);

@@ -73,7 +73,7 @@ public static class ConnectionChoiceRules
             ? "direct_ethernet"
             : offeredSet.FirstOrDefault(value => !IsVpn(value));
 
-        return type is null ? null : new ConnectionChoice(type, measuredMtu == PppoeMtu, FromAdapter: false);
+        return type is null ? null : new ConnectionChoice(type, kind != ConnectionKind.Cellular && measuredMtu == PppoeMtu, FromAdapter: false);
     }
 
     /// <summary>

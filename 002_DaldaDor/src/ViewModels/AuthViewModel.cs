@@ -538,7 +538,7 @@ public sealed partial class AuthViewModel : ObservableObject
             ShowLicensePicker = true;
             LicensePickerRequested?.Invoke(this, EventArgs.Empty);
         }
-        catch (Exception ex) when (ex is ApiException or HttpRequestException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             LicenseCheckError = ex.Message;
         }
@@ -664,7 +664,7 @@ public sealed partial class AuthViewModel : ObservableObject
             ShowLicensePicker = false;
             await HandleDeviceBlockedAsync().ConfigureAwait(true);
         }
-        catch (Exception ex) when (ex is ApiException or HttpRequestException)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
         {
             // One pick failing shouldn't strand the picker.
             LicensePickerError = DescribeActivationFailure(ex);

@@ -340,9 +340,15 @@ public sealed partial class MeasurementViewModel : ObservableObject
                 ct: ct).ConfigureAwait(true);
 
             // The report is saved locally before the upload. A history write that throws
-            // IOException is not caught here, so it escapes the run instead of being shown as
-            // ErrorMessage.
-            _history.Append(report);
+            // IOException is shown as ErrorMessage, and the report is still uploaded.
+            try
+            {
+                _history.Append(report);
+            }
+            catch (IOException ex)
+            {
+                ErrorMessage = "Couldn't save the result to the history: " + ex.Message;
+            }
             LoadHistory(); // latest first (OrderByDescending(Timestamp))
 
             try
@@ -358,8 +364,8 @@ public sealed partial class MeasurementViewModel : ObservableObject
             }
         }
         catch (OperationCanceledException) { /* cancelled - no error shown */ }
-        catch (Exception ex) when (ex is ApiException or HttpRequestException
-            or ThroughputHttpException or OoklaException or Ndt7Exception)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or IOException
+            or System.Net.WebSockets.WebSocketException or ThroughputHttpException or OoklaException or Ndt7Exception)
         {
             ErrorMessage = "Measurement failed: " + ex.Message;
         }

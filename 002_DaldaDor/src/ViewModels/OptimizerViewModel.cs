@@ -288,6 +288,7 @@ public sealed partial class OptimizerViewModel : ObservableObject
         // The suggestions are cleared before the request, so a failed load leaves no stale
         // suggestion for DetectedMtuToSend to rely on.
         _detectedPathMtu = detectedPathMtu;
+        OnPropertyChanged(nameof(DetectedPathMtu));
         _suggestedConnectionType = null;
         _suggestedPppoe = null;
         try
@@ -409,7 +410,7 @@ public sealed partial class OptimizerViewModel : ObservableObject
             };
             var document = await _api.CalculateQuickOptimizerAsync(request).ConfigureAwait(true);
             _lastDocument = document;
-            _calculatedWith = (connectionType, mode, SelectedPppoe.GetValueOrDefault());
+            _calculatedWith = (connectionType, mode, request.Pppoe);
             Parameters = document.Parameters;
             // _calculatedWith is a plain field, so its change has to be announced explicitly.
             OnPropertyChanged(nameof(IsCalculationCurrent));
