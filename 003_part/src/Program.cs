@@ -18,7 +18,7 @@ using DaldaDor.Elevation;
 /// Exit codes: 0 success, 1 failure, 2 usage error; a finished restore returns RestoreExitCode's code.
 /// </summary>
 internal class Program {
-    private static async Task<int> Main(string[] args) {
+    private static int Main(string[] args) {
         // The request, the saved original settings, the result files and the logs all live
         // in the shared elevated data folder.
         var data = ElevatedDataFolder.Default;
@@ -29,7 +29,8 @@ internal class Program {
                     using var guard = WithDataFolderGuard(data);
                     if (guard is null) return 1;
                     AgentLog.Write("apply: the data folder is ready, reading the request");
-                    var result = await ApplyAsync(requestPath, data);
+                    // Waited for on this thread, which holds the lock, so the guard can release it.
+                    var result = ApplyAsync(requestPath, data).GetAwaiter().GetResult();
                     AgentLog.Write($"apply: finished, success {result.Success}, {result.Settings.Count} settings, error: {result.Error ?? "none"}");
                     var written = WriteResultFile(data.ApplyResultFile(), result);
                     AgentLog.Write($"apply: result written {written}");
@@ -41,7 +42,7 @@ internal class Program {
                     using var guard = WithDataFolderGuard(data);
                     if (guard is null) return 1;
                     AgentLog.Write("restore: the data folder is ready");
-                    var result = await RestoreAsync(data);
+                    var result = RestoreAsync(data).GetAwaiter().GetResult();
                     AgentLog.Write($"restore: finished, {result.Restored.Count} restored, {result.Failed.Count} failed, {result.Skipped?.Count ?? 0} skipped, {result.ChangedSinceCount} left (changed since), {result.CouldNotCheck?.Count ?? 0} not checked");
                     // The restore's own exit code is returned only when its result file was
                     // written; a failed write returns 1.
