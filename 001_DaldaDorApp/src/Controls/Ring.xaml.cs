@@ -48,8 +48,10 @@ public sealed class Ring : ContentControl
     {
         _animator = new FractionAnimator(0.4, DrawArc);
         // Stop a running ticker once this control is unloaded —
-        // prevents a leaked per-frame callback after unload.
+        // prevents a leaked per-frame callback after unload — and snap to
+        // the fraction when it is loaded again.
         Unloaded += (_, _) => _animator.Stop();
+        Loaded += (_, _) => _animator.AnimateTo(GaugeMath.Fraction(Fraction, 1), false);
     }
 
     public double Fraction

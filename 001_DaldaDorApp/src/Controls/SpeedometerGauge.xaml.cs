@@ -40,8 +40,9 @@ namespace DaldaDor.App.Controls
             // the value.
             TrackPath.Data = BuildArcGeometry(SweepDeg);
 
-            // Stop animating if we leave the tree mid-animation.
+            // Stop animating if we leave the tree mid-animation, and snap to the value on return.
             Unloaded += (_, _) => _arc.Stop();
+            Loaded += (_, _) => _arc.AnimateTo(GaugeMath.Fraction(ValueMbps, MaxMbps), false);
 
             // Runs before the control is loaded, so the arc jumps straight to its start instead of
             // animating.

@@ -51,15 +51,16 @@ namespace DaldaDor.App.Controls
 
         private void ApplyAccent()
         {
-            // With no accent brush, the parts keep the foreground the template gives them.
-            if (AccentBrush is not Brush brush) return;
+            // With no accent brush, the parts go back to the foreground the template gives them.
+            var brush = AccentBrush;
 
             // Only the label, value and unit take the accent; the glyph, sub and accessory do not.
             foreach (var name in new[] { "PART_Label", "PART_Value", "PART_Unit" })
             {
                 if (GetTemplateChild(name) is TextBlock tb)
                 {
-                    tb.Foreground = brush;
+                    if (brush is null) tb.ClearValue(TextBlock.ForegroundProperty);
+                    else tb.Foreground = brush;
                 }
             }
         }

@@ -103,7 +103,19 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
     public OptimizerViewModel? Optimizer { get; private set; }
     public AppPage SelectedPage { get; private set; }
     public AnalyzeSettingsViewModel Analyze { get; private set; }
-    public RestoreState RestoreCheckState { get; private set; }
+    /// <summary>A change refreshes the chrome, even when CanRestore keeps its value.</summary>
+    public RestoreState RestoreCheckState
+    {
+        get;
+        private set
+        {
+            if (field != value)
+            {
+                field = value;
+                UpdateChrome();
+            }
+        }
+    }
 
     /// <summary>True while the user can actually reach the paid features: a
     /// signed-in session, an activated device id to reference, and an offline

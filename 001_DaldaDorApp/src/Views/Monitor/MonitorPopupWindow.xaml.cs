@@ -335,6 +335,7 @@ public sealed partial class MonitorPopupWindow : Window
     {
         _showingDisclosure = true;
         Refresh();
+        ResizeToContent();
     }
 
     private void OnAcceptClicked(object sender, RoutedEventArgs e)
@@ -342,12 +343,14 @@ public sealed partial class MonitorPopupWindow : Window
         _showingDisclosure = false;
         _viewModel.HealthCheckEnabled = true;
         Refresh();
+        ResizeToContent();
     }
 
     private void OnCancelDisclosureClicked(object sender, RoutedEventArgs e)
     {
         _showingDisclosure = false;
         Refresh();
+        ResizeToContent();
     }
 
     private void OnTurnOffClicked(object sender, RoutedEventArgs e)
@@ -424,8 +427,8 @@ public sealed partial class MonitorPopupWindow : Window
         SettingsPanel.Visibility = SettingsPanel.Visibility == Visibility.Visible
             ? Visibility.Collapsed
             : Visibility.Visible;
-        // Toggling the settings panel needs this resize; refreshing the other sections does not
-        // resize the window.
+        // Toggling the settings panel needs this resize, as showing or hiding the disclosure does;
+        // refreshing the other sections does not resize the window.
         ResizeToContent();
     }
 
@@ -484,9 +487,10 @@ public sealed partial class MonitorPopupWindow : Window
         // 1040 and a new height of 600, the top moves to 440.
         var bottom = pos.Y + size.Height;
         var newY = bottom - heightPx;
-        // Clamping at 0 only stops the window going above the virtual origin; the window is not
-        // re-clamped to the work area here.
-        AppWindow.MoveAndResize(new RectInt32(pos.X, Math.Max(0, newY), size.Width, heightPx));
+        // Clamping at the top of the popup's own work area keeps it on its monitor, which may lie
+        // above the primary one; the window is not otherwise re-clamped here.
+        var workTop = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Nearest).WorkArea.Y;
+        AppWindow.MoveAndResize(new RectInt32(pos.X, Math.Max(workTop, newY), size.Width, heightPx));
     }
 
     private void OnShowHistoryClicked(object sender, RoutedEventArgs e) =>

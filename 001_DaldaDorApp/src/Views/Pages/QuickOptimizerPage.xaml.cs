@@ -99,11 +99,15 @@ public sealed partial class QuickOptimizerPage : UserControl
         if (_subscribedTo is not null)
             _subscribedTo.PropertyChanged -= OnOptimizerPropertyChanged;
         // The shown lists are reset so the new model's lists always rebuild their cards, even if
-        // they happen to be the same instances.
+        // they happen to be the same instances; the old cards are cleared too, since a list that
+        // is still null would not rebuild.
         _subscribedTo = Optimizer;
         _shownConnectionOptions = null;
         _shownModeOptions = null;
         _shownAdapters = null;
+        ConnectionPanel.Children.Clear();
+        ModePanel.Children.Clear();
+        AdapterBox.ItemsSource = null;
         if (_subscribedTo is not null)
             _subscribedTo.PropertyChanged += OnOptimizerPropertyChanged;
         RefreshAll();
