@@ -1,13 +1,13 @@
 namespace DaldaDor.ViewModels;
 
 /// <summary>
-/// Inline-UI-Dispatcher:
-/// jede Action läuft synchron im aufrufenden Thread.
+/// Inline UI dispatcher:
+/// every action runs synchronously on the calling thread.
 /// </summary>
 public sealed class ImmediateUiDispatcher : IUiDispatcher
 {
     /// <summary>
     /// Runs before returning; exceptions reach the caller, and a null action throws.
     /// </summary>
-    public void Enqueue(System.Action action) => action();
+    public void Enqueue(Action action) => action();
 }
