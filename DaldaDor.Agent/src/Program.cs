@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using DaldaDor.Api;
@@ -23,7 +24,7 @@ internal class Program {
         // in the shared elevated data folder.
         var data = ElevatedDataFolder.Default;
         AgentLog.Folder = data;
-        { AgentLog.Write($"started: {string.Join(' ', args.Select(a => a.Length > 120 ? a[..120] + "..." : a))} | user {WindowsIdentity.GetCurrent().Name}, administrator {new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)}"); }
+        AgentLog.Write($"started: {string.Join(' ', args.Select(a => a.Length > 120 ? a[..120] + "..." : a))} | user {WindowsIdentity.GetCurrent().Name}, administrator {new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)}");
         switch (args) {
             case ["apply", var requestPath, ..]: {
                     using var guard = WithDataFolderGuard(data);
@@ -103,16 +104,16 @@ internal class Program {
     }
 
     internal static IDisposable CreateGuard() {
-        var security = new System.Security.AccessControl.MutexSecurity();
-        security.AddAccessRule(new System.Security.AccessControl.MutexAccessRule(
+        var security = new MutexSecurity();
+        security.AddAccessRule(new MutexAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
-            System.Security.AccessControl.MutexRights.FullControl,
-            System.Security.AccessControl.AccessControlType.Allow));
-        security.AddAccessRule(new System.Security.AccessControl.MutexAccessRule(
+            MutexRights.FullControl,
+            AccessControlType.Allow));
+        security.AddAccessRule(new MutexAccessRule(
             new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-            System.Security.AccessControl.MutexRights.FullControl,
-            System.Security.AccessControl.AccessControlType.Allow));
-        var mutex = System.Threading.MutexAcl.Create(false, "Global\\DaldaDorAgentBaseline", out var createdNew, security);
+            MutexRights.FullControl,
+            AccessControlType.Allow));
+        var mutex = MutexAcl.Create(false, "Global\\DaldaDorAgentBaseline", out var createdNew, security);
 
         try {
             // An existing lock is only used if its owner is a trusted principal, so a lock made
@@ -187,7 +188,6 @@ internal class Program {
                 ?? throw new InvalidOperationException("request file deserialized to null");
 
             var plan = ElevatedApplyPlanner.FromRequest(request);
-            var skippedFields = plan.SkippedFields;
             AgentLog.Write($"apply: the signed request checks out, {plan.Settings.Count} settings planned");
             // Settings named in SkipMechanismIds are dropped, and when a VPN is active the MTU
             // settings are left out and reported in VpnMtuSkipped.
@@ -204,7 +204,7 @@ internal class Program {
                 Success: settingResults.All(s => s.Applied),
                 Settings: settingResults,
                 Error: null,
-                SkippedFields: skippedFields,
+                SkippedFields: plan.SkippedFields,
                 VpnMtuSkipped: vpnMtuSkipped);
         } catch (Exception ex) {
             // Any failure before the settings loop, such as an unreadable, badly owned or
@@ -277,7 +277,7 @@ internal class Program {
 
 /// <summary>Writes the Agent's own log into the shared data folder's logs, falling back to the Windows folder.</summary>
 internal static class AgentLog {
-    public static DaldaDor.Elevation.ElevatedDataFolder? Folder { get; set; }
+    public static ElevatedDataFolder? Folder { get; set; }
 
     /// <summary>Best-effort: a logging problem must never cost a change of the adapter's own settings.</summary>
     public static void Write(string text) {
@@ -286,10 +286,10 @@ internal static class AgentLog {
             // Before Folder is set, or if it is null, the log goes straight into the Windows
             // folder.
             var folder = Folder?.LogsDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            DaldaDor.Elevation.SecureFile.AppendLine(System.IO.Path.Combine(folder, "agent.log"), line, 1024 * 1024);
+            SecureFile.AppendLine(Path.Combine(folder, "agent.log"), line, 1024 * 1024);
         } catch (Exception) {
             try {
-                DaldaDor.Elevation.SecureFile.AppendLine(System.IO.Path.Combine(
+                SecureFile.AppendLine(Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "DaldaDor-agent.log"), line, 1024 * 1024);
             } catch (Exception) { }
         }
