@@ -310,10 +310,9 @@ public sealed partial class HistoryChart : UserControl
         var cursorX = HistoryChartMath.X(slot, _buckets.Count, width);
         // The cursor line spans the whole chart area, while the dots use _plotHeight captured at
         // redraw, so the two can differ until the next redraw.
-        var plotHeight = ChartArea.ActualHeight;
         _cursorLine.X1 = _cursorLine.X2 = cursorX;
         _cursorLine.Y1 = 0;
-        _cursorLine.Y2 = plotHeight;
+        _cursorLine.Y2 = ChartArea.ActualHeight;
         _cursorLine.Visibility = Visibility.Visible;
 
         PlaceDot(_downDot, cursorX, info.DownPeakMbps);

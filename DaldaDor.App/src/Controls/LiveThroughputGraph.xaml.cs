@@ -79,7 +79,7 @@ public sealed partial class LiveThroughputGraph : UserControl
 
     private void OnCompactAxisChanged()
     {
-        GutterColumn.Width = new GridLength(CompactAxis ? 30 : 64);
+        GutterColumn.Width = new GridLength(CompactAxis ? AxisDrawing.CompactGutterWidth : AxisDrawing.GutterWidth);
         Redraw();
     }
 

@@ -11,7 +11,7 @@ using DaldaDor.Presentation;
 namespace DaldaDor.App.Controls;
 
 /// <summary>
-/// Stepper: one animated track across evenly spaced steps, a numbered/check
+/// One animated track across evenly spaced steps, a numbered/check
 /// node per step, and a header above with the percent. Notably: no
 /// step-to-step connecting segments — there is a single track only.
 /// </summary>

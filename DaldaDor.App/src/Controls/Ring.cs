@@ -114,11 +114,11 @@ public sealed class Ring : ContentControl
         {
             return;
         }
-        // Despite the name this is the radius: half of the shorter side less the stroke, so the
+        // Half of the shorter side less the stroke, so the
         // stroke stays inside the host. Example: 100x80 with width 10 gives (80-10)/2 = 35.
-        var diameter = (Math.Min(_host.ActualWidth, _host.ActualHeight) - LineWidth) / 2;
+        var radius = (Math.Min(_host.ActualWidth, _host.ActualHeight) - LineWidth) / 2;
         // Near-zero fractions clear the geometry, so no zero-length arc is left visible as a dot.
-        if (diameter <= 0 || fraction <= 0.0005)
+        if (radius <= 0 || fraction <= 0.0005)
         {
             _arc.Data = null;
             return;
@@ -134,13 +134,13 @@ public sealed class Ring : ContentControl
         var endAngle = (270 + sweepDeg) * Math.PI / 180;
         var figure = new PathFigure
         {
-            StartPoint = new Point(cx + diameter * Math.Cos(startAngle), cy + diameter * Math.Sin(startAngle)),
+            StartPoint = new Point(cx + radius * Math.Cos(startAngle), cy + radius * Math.Sin(startAngle)),
             IsClosed = false,
         };
         figure.Segments.Add(new ArcSegment
         {
-            Point = new Point(cx + diameter * Math.Cos(endAngle), cy + diameter * Math.Sin(endAngle)),
-            Size = new Size(diameter, diameter),
+            Point = new Point(cx + radius * Math.Cos(endAngle), cy + radius * Math.Sin(endAngle)),
+            Size = new Size(radius, radius),
             SweepDirection = SweepDirection.Clockwise,
             IsLargeArc = sweepDeg > 180,
         });

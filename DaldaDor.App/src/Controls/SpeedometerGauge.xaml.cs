@@ -13,11 +13,11 @@ namespace DaldaDor.App.Controls
     {
         // Geometry (260x260 canvas, center 130): 180° of clearance at the bottom.
         private const double CanvasWidth = 260;
+        private const double StrokeWidth = 16;
         /// <summary>
         /// Half the 16 px stroke; Radius 122 plus this 8 reaches the 130 px half-width, so the
         /// round-capped stroke stays inside the canvas.
         /// </summary>
-        private const double StrokeWidth = 16;
         private const double Inset = 8;
         private const double Radius = 122;
         private const double SweepDeg = 180;

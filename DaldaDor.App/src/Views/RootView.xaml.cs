@@ -31,7 +31,7 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
     static readonly TimeSpan RevalidationInterval = TimeSpan.FromMinutes(30);
 
     /// <summary>The shell's own row of the tray-pin tip, exposed so the window
-    /// can attach the flyout to it when CloseToTray is re-enabled. (The window
+    /// can show it when KeepRunningInTray is turned on again. (The window
     /// owns which row is live; this is only the shell's half of the lookup.)</summary>
     public TrayPinTip TrayPinTipControl => PinTip;
 
@@ -145,7 +145,7 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
     /// </summary>
     LicenseStatusSummary _license = LicenseStatusSummary.Create(false, null, null, null, false, false, false, DateTimeOffset.Now, false);
     readonly DispatcherTimer _revalidationTimer;
-    readonly Action<Microsoft.Win32.PowerModes> PowerModeChangedHandler;
+    readonly Action<Microsoft.Win32.PowerModes> _powerModeChangedHandler;
 
     string? _adapterAtApplyStart;
     string? _optimizerDeviceId;
@@ -188,13 +188,13 @@ public sealed partial class RootView : UserControl, INotifyPropertyChanged
         _revalidationTimer.Start();
 
         var dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
-        PowerModeChangedHandler = (mode) =>
+        _powerModeChangedHandler = (mode) =>
         {
             // The power event may arrive off the UI thread. Revalidation after resume is therefore
             // queued onto the UI dispatcher captured at construction.
             if (mode == Microsoft.Win32.PowerModes.Resume) dispatcherQueue.TryEnqueue(async () => await SafeRevalidateSessionAsync());
         };
-        AppPowerEvents.ModeChanged += PowerModeChangedHandler;
+        AppPowerEvents.ModeChanged += _powerModeChangedHandler;
     }
 
     async Task SafeRecoveryRetriesAsync()

@@ -116,11 +116,11 @@ public sealed partial class DashboardPage : UserControl
         => NavigateRequested?.Invoke(this, AppPage.QuickOptimizer);
 
     // --- {x:Bind} converters ---
-    public global::Microsoft.UI.Xaml.Visibility VisibleIf(bool value) => value ? Visibility.Visible : Visibility.Collapsed;
-    public global::Microsoft.UI.Xaml.Visibility LockedVisibility(bool canUseFeatures) => canUseFeatures ? Visibility.Collapsed : Visibility.Visible;
-    public global::Microsoft.UI.Xaml.Visibility ServerLineVisibility(string? value) => string.IsNullOrEmpty(value) ? Visibility.Collapsed : Visibility.Visible;
-    public global::Microsoft.UI.Xaml.Visibility GradeVisibility(double? livePingMs, double? liveLoadedRttMs, bool isRunning, global::DaldaDor.Measurement.MeasurementHistoryEntry? latestResult) => VisibleIf(ShowGrade(livePingMs, liveLoadedRttMs, isRunning, latestResult));
-    public global::Microsoft.UI.Xaml.Visibility ReadyVisibility(double? livePingMs, double? liveLoadedRttMs, bool isRunning, global::DaldaDor.Measurement.MeasurementHistoryEntry? latestResult) => VisibleIf(ShowReady(livePingMs, liveLoadedRttMs, isRunning, latestResult));
+    public Visibility VisibleIf(bool value) => value ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility LockedVisibility(bool canUseFeatures) => canUseFeatures ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility ServerLineVisibility(string? value) => string.IsNullOrEmpty(value) ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility GradeVisibility(double? livePingMs, double? liveLoadedRttMs, bool isRunning, MeasurementHistoryEntry? latestResult) => VisibleIf(ShowGrade(livePingMs, liveLoadedRttMs, isRunning, latestResult));
+    public Visibility ReadyVisibility(double? livePingMs, double? liveLoadedRttMs, bool isRunning, MeasurementHistoryEntry? latestResult) => VisibleIf(ShowReady(livePingMs, liveLoadedRttMs, isRunning, latestResult));
     public bool HasText(string? value) => !string.IsNullOrEmpty(value);
     public string SignedInPillText(bool isSignedIn) => isSignedIn ? "Signed in" : "Signed out";
     public PillTone SignedInPillTone(bool isSignedIn) => isSignedIn ? PillTone.Green : PillTone.Neutral;
@@ -130,8 +130,8 @@ public sealed partial class DashboardPage : UserControl
     /// Shown only when the server line begins with "Speed Test" (ordinal, case-sensitive) and no
     /// test is running.
     /// </summary>
-    public global::Microsoft.UI.Xaml.Visibility ChangeServerLinkVisibility(string? currentServerInfo, bool isRunning) => (currentServerInfo is null || !currentServerInfo.StartsWith("Speed Test", StringComparison.Ordinal) || isRunning) ? Visibility.Collapsed : Visibility.Visible;
-    public global::Microsoft.UI.Xaml.Visibility HasHistoryVisibility(IReadOnlyList<MeasurementHistoryEntry>? entries) => entries is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility ChangeServerLinkVisibility(string? currentServerInfo, bool isRunning) => (currentServerInfo is null || !currentServerInfo.StartsWith("Speed Test", StringComparison.Ordinal) || isRunning) ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility HasHistoryVisibility(IReadOnlyList<MeasurementHistoryEntry>? entries) => entries is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
     /// Outside a throughput phase, a present upload value means the run reached its end, so "Done"

@@ -1,16 +1,10 @@
-#pragma warning disable CS1591
-
 namespace DaldaDor.App.Views.Pages;
 
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Markup;
 using DaldaDor.App.Views.Shell;
 using DaldaDor.ViewModels;
 using System;
-using System.CodeDom.Compiler;
-using System.Runtime.CompilerServices;
-using WinRT;
 
 /// <summary>
 /// The Tools tab's first card: speed test history. Owns its own <see cref="MeasurementViewModel"/> so the

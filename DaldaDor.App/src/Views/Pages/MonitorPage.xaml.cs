@@ -813,7 +813,6 @@ public sealed partial class MonitorPage : UserControl
         // Export handlers catch this exception and report it through their status text.
         var viewModel = _viewModel ?? throw new InvalidOperationException("Monitor not ready.");
         var now = DateTimeOffset.UtcNow;
-        var version = AppInfo.Version;
         return OutageReportBuilder.Build(new OutageReportInput(
             PeriodStart: now.AddDays(-_reportDays),
             PeriodEnd: now,
@@ -822,7 +821,7 @@ public sealed partial class MonitorPage : UserControl
             Hours: viewModel.GetReportHours(),
             SpeedTests: AppComposition.LoadReportSpeedTests(),
             Zone: TimeZoneInfo.Local,
-            AppVersion: version));
+            AppVersion: AppInfo.Version));
     }
 
     private void ShowReportStatus(string text)
