@@ -140,8 +140,7 @@ public static class AppComposition
         {
             // Settings are read on every call, so a change to monitor settings reaches the next
             // alert check without rebuilding the view model.
-            MonitorSettings settings = SharedMonitorSettings.Value.Current;
-            return AlertOptions.From(settings);
+            return AlertOptions.From(SharedMonitorSettings.Value.Current);
         });
 
     /// <summary>

@@ -256,7 +256,7 @@ public static class SettingsComparison
 
     private static AnalysisItem CantRead(SettingField field) => new(
         field.Id, field.Label, AnalysisState.CantRead,
-        "Couldn't read this value.", null, null);
+        SettingsCatalog.UnreadableDetail, null, null);
 
     /// <summary>True when any setting other than the MTU differs, decides whether the restart note
     /// appears.</summary>

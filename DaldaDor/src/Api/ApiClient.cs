@@ -20,7 +20,7 @@ public sealed class ApiException(int statusCode, ProblemDetails? problem, string
 public sealed class ApiClient
 {
     /// <summary>
-    /// Snake-case names and omitted nulls are shared with callers; RequiredProperty names such as
+    /// Snake-case names and omitted nulls are shared with callers; property names such as
     /// RefreshToken go on the wire as refresh_token.
     /// </summary>
     public static JsonSerializerOptions JsonOptions { get; } = new()

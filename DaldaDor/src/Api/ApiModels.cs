@@ -77,7 +77,7 @@ public sealed record QuickOptimizerRequest
     public required int Mode { get; init; }
     public required string DeviceId { get; init; }
     /// <summary>
-    /// Left null when no MTU was detected; the property is then still serialized as null.
+    /// Left null when no MTU was detected; the property is then left out of the request.
     /// </summary>
     public int? DetectedMtu { get; init; }
 }

@@ -11,9 +11,6 @@ public sealed record OoklaServer
     public required string Name { get; init; }
     public required string Sponsor { get; init; }
     public required string Country { get; init; }
-    /// <summary>
-    /// Lat and Lon are required doubles. Nothing here checks their range.
-    /// </summary>
     public required double Lat { get; init; }
     public required double Lon { get; init; }
 }
@@ -26,8 +23,7 @@ public sealed record MeasurementEndpointsConfig
     public required string UploadUrl { get; init; }
     public required string LatencyUrl { get; init; }
     /// <summary>
-    /// The size of each transfer in bytes, as the name says. Nothing shown here checks that it is
-    /// positive.
+    /// The size of each transfer in bytes.
     /// </summary>
     public required int ChunkBytes { get; init; }
     public required int ParallelStreams { get; init; }
@@ -40,10 +36,6 @@ public sealed record ProfileSetting
     public required string Id { get; init; }
     public required string Mechanism { get; init; }
     public required string Target { get; init; }
-    /// <summary>
-    /// RequiresElevation and RebootRequired are plain flags. This record does not act on either
-    /// one.
-    /// </summary>
     public required bool RequiresElevation { get; init; }
     public required bool RebootRequired { get; init; }
     /// <summary>

@@ -2,8 +2,6 @@ namespace DaldaDor.Api;
 
 /// <summary>
 /// Every setting is nullable, so null marks a field as not set rather than as zero or false.
-/// Nothing here checks ranges or units, so any int is accepted. A with-expression copies a record
-/// and changes only the named settings.
 /// </summary>
 public sealed record QuickOptimizerParameters
 {

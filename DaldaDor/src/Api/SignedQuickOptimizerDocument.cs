@@ -1,9 +1,5 @@
 namespace DaldaDor.Api;
 
-/// <summary>
-/// All seven properties are required, so an object initializer must set each one. Records compare
-/// by value, including the list reference.
-/// </summary>
 public sealed record SignedQuickOptimizerDocument
 {
     public required int SchemaVersion { get; init; }

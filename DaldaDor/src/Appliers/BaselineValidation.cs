@@ -160,7 +160,7 @@ public static partial class BaselineValidation
     /// <summary>An empty string is the capture's sentinel for "value did not exist"; anything else must
     /// parse or this throws.</summary>
     public static uint? ParseRestoreValue(string mechanismId, string valueName, string? raw) =>
-        string.IsNullOrEmpty(raw) ? (uint?)null : ParseDword(mechanismId, valueName, raw);
+        string.IsNullOrEmpty(raw) ? null : ParseDword(mechanismId, valueName, raw);
 
     /// <summary><c>&lt;GUID&gt;::&lt;name&gt;</c> with a canonical 8-4-4-4-12 GUID and a known name; the GUID
     /// must also exist, because adapters apply per-NIC.</summary>

@@ -128,8 +128,8 @@ public sealed class WindowsRegistryGamingMechanism : IMechanism
     /// </summary>
     private static (string Guid, string Name) ParseStateKey(string key)
     {
-        var separator = key.Split("::");
-        return (separator[0], separator[1]);
+        var parts = key.Split("::");
+        return (parts[0], parts[1]);
     }
 
     // registry key names are the adapter GUIDs; only ACTIVE adapters (up, not loopback,

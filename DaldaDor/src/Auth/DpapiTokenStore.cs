@@ -82,7 +82,7 @@ public sealed class DpapiTokenStore : ITokenStore
     }
 }
 
-/// <summary>Opaque on-disk record.  Kept separate from <see cref="TokenSet"/>
+/// <summary>Opaque on-disk record.  Kept separate from <see cref="DaldaDor.Api.TokenPair"/>
 /// so the wire shape can evolve without coupling the vault format.</summary>
 public sealed record StoredTokens
 {

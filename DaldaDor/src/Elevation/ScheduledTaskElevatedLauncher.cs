@@ -48,8 +48,7 @@ public sealed class ScheduledTaskElevatedLauncher : IElevatedApplyLauncher, IEle
         TryDelete(_applyResultPath);
         var startedAt = DateTime.UtcNow;
 
-        // The task name must equal ScheduledTaskElevationSetup.ApplyTaskName.
-        try { _taskRunner.Run("DaldaDorApply"); }
+        try { _taskRunner.Run(ScheduledTaskElevationSetup.ApplyTaskName); }
         catch (Exception ex)
         {
             return new ElevatedApplyResult(false, Array.Empty<ElevatedSettingResult>(),
@@ -70,8 +69,7 @@ public sealed class ScheduledTaskElevatedLauncher : IElevatedApplyLauncher, IEle
         TryDelete(_restoreResultPath);
         var startedAt = DateTime.UtcNow;
 
-        // The task name must equal ScheduledTaskElevationSetup.RestoreTaskName.
-        try { _taskRunner.Run("DaldaDorRestore"); }
+        try { _taskRunner.Run(ScheduledTaskElevationSetup.RestoreTaskName); }
         catch (Exception ex)
         {
             return new RestoreOriginalResult(Array.Empty<string>(),

@@ -28,7 +28,7 @@ public sealed class ScheduledTaskElevationSetup
     /// combination means the tasks need to be registered again.
     /// </summary>
     public static bool IsRunInBackground(TaskLogonType logonType, TaskRunLevel runLevel)
-        => logonType == TaskLogonType.S4U && runLevel == TaskRunLevel.Highest;
+        => logonType == HiddenLogonType && runLevel == TaskRunLevel.Highest;
 
     /// <summary>Consistency against a <i>specific</i> executable path.</summary>
     public bool IsConfigured(string agentExecutablePath)

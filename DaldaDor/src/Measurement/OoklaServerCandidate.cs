@@ -10,8 +10,7 @@ namespace DaldaDor.Measurement;
 public sealed record OoklaServerCandidate
 {
     /// <summary>
-    /// The server whose latency is recorded in PingMs; always set, because the property is
-    /// required.
+    /// The server whose latency is recorded in PingMs.
     /// </summary>
     public required OoklaServer Server { get; init; }
 

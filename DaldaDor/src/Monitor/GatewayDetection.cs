@@ -101,17 +101,17 @@ public sealed class ArpTableReader : IArpTable
             {
                 // Size query with no buffer: 122 gives the needed size in size, and 0 means it
                 // already fits.
-                int first = GetIpNetTable(nint.Zero, ref size, false);
-                if (first is not ErrorInsufficientBuffer and not 0) return null;
+                int result = GetIpNetTable(nint.Zero, ref size, false);
+                if (result is not ErrorInsufficientBuffer and not 0) return null;
 
                 nint buffer = Marshal.AllocHGlobal(size);
                 try
                 {
-                    first = GetIpNetTable(buffer, ref size, false);
+                    result = GetIpNetTable(buffer, ref size, false);
                     // The table grew after the size query; size now holds the new need, so the
                     // loop allocates again.
-                    if (first == ErrorInsufficientBuffer) continue;
-                    if (first != 0) return null;
+                    if (result == ErrorInsufficientBuffer) continue;
+                    if (result != 0) return null;
 
                     byte[] snapshot = new byte[size];
                     Marshal.Copy(buffer, snapshot, 0, size);

@@ -121,28 +121,28 @@ public sealed class ThroughputRateTracker
         long downDelta = 0, upDelta = 0;
         var downReset = false;
         var upReset = false;
-        foreach (var (adapterId, now_) in current)
+        foreach (var (adapterId, after) in current)
         {
             // Indexing cannot miss here, because SameAdapters has just confirmed that both sets
             // have the same keys.
             var before = _previous[adapterId];
             // A counter that went backwards, for example after an adapter reset, makes the whole
             // direction null for this step instead of adding a negative delta.
-            if (now_.Received < before.Received)
+            if (after.Received < before.Received)
             {
                 downReset = true;
             }
             else
             {
-                downDelta += now_.Received - before.Received;
+                downDelta += after.Received - before.Received;
             }
-            if (now_.Sent < before.Sent)
+            if (after.Sent < before.Sent)
             {
                 upReset = true;
             }
             else
             {
-                upDelta += now_.Sent - before.Sent;
+                upDelta += after.Sent - before.Sent;
             }
         }
         // The baseline moves forward even when a direction was reset, so the next step measures

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace DaldaDor.Monitor
 {
     /// <summary>
-    /// On-disk history envelope (history.json). Versioned so a future schema
+    /// On-disk history envelope (monitor-history.json). Versioned so a future schema
     /// change can migrate instead of silently dropping everyone's data.
     /// </summary>
     public sealed record MonitorHistoryDocument
@@ -16,7 +16,7 @@ namespace DaldaDor.Monitor
         public const int CurrentVersion = 1;
 
         /// <summary>
-        /// Property names are kept to one or a few letters to keep history.json small, and renaming
+        /// Property names are kept to one or a few letters to keep monitor-history.json small, and renaming
         /// any of them orphans data already on disk.
         /// </summary>
         [JsonPropertyName("v")]
@@ -44,7 +44,7 @@ namespace DaldaDor.Monitor
         [JsonPropertyName("t")]
         public long T { get; init; }
 
-        /// <summary>Health status index (HealthPoint.S).</summary>
+        /// <summary>Seconds of this hour covered by health probes.</summary>
         [JsonPropertyName("hm")]
         public int Hm { get; init; }
 
@@ -66,7 +66,7 @@ namespace DaldaDor.Monitor
     }
 
     /// <summary>
-    /// Stable names written into history.json. Looked up explicitly
+    /// Stable names written into monitor-history.json. Looked up explicitly
     /// rather than keyed off enum ordinals so inserting or reordering a new
     /// HealthStatus value (e.g. InternetDown) cannot silently reinterpret data
     /// a build is in the middle of migrating. Parse returns null for anything

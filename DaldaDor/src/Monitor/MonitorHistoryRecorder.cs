@@ -80,9 +80,9 @@ public sealed class MonitorHistoryRecorder
                 // Looks for the latest restored probe at or after the start whose status is Poor
                 // or worse; a missing status counts as the default value.
                 var lastBad = _health
-                    .Where(h => h.T >= outage.Start && (int)h.Status.GetValueOrDefault() >= (int)HealthStatus.Poor)
+                    .Where(h => h.T >= outage.Start && h.Status.GetValueOrDefault() >= HealthStatus.Poor)
                     .Select(h => (long?)h.T).Max();
-                row = outage with { End = lastBad ?? outage.Start, EndReason = "stopped" };
+                row = outage with { End = lastBad ?? outage.Start, EndReason = OutageRecord.Stopped };
             }
             _closedOutages.Add(row);
         }
@@ -207,7 +207,7 @@ public sealed class MonitorHistoryRecorder
             Sent = sent
         });
 
-        if ((int)status >= (int)HealthStatus.Poor)
+        if (status >= HealthStatus.Poor)
         {
             if (_open is { } o)
             {
@@ -226,7 +226,7 @@ public sealed class MonitorHistoryRecorder
         {
             // A good probe ends the run; a run that never qualified is dropped by Close without a
             // record.
-            Close(o2, t, "recovered");
+            Close(o2, t, OutageRecord.Recovered);
             _open = null;
         }
     }
@@ -235,7 +235,7 @@ public sealed class MonitorHistoryRecorder
     public void StopMonitoring()
     {
         if (_open is not { } o) return;
-        Close(o, o.LastBad, "stopped");
+        Close(o, o.LastBad, OutageRecord.Stopped);
         _open = null;
     }
 

@@ -59,7 +59,7 @@ public sealed class MonitorHistoryStore
             var document = JsonSerializer.Deserialize<MonitorHistoryDocument>(File.ReadAllText(_path), JsonOptions);
             // Only version 1 is accepted; any other or missing version starts empty rather than
             // misreading fields.
-            return document?.V == 1 ? document : null;
+            return document?.V == MonitorHistoryDocument.CurrentVersion ? document : null;
         }
         catch (Exception ex) when (ex is JsonException or IOException
             or UnauthorizedAccessException or NotSupportedException)

@@ -99,7 +99,7 @@ public static class RangeStatsBuilder
                 // AnyAtLeast.
                 default: continue;
             }
-            any |= o.EndReason == "stopped";
+            any |= o.EndReason == OutageRecord.Stopped;
         }
 
         var unav = offline + internetDown;

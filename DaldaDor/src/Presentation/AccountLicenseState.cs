@@ -1,7 +1,7 @@
 namespace DaldaDor.Presentation;
 
 /// <summary>
-/// Everything the Account window shows about the license - the window's only API (spec 6.3).
+/// Everything the Account window shows about the license - the window's only API.
 ///
 /// The screen owns no license knowledge: it renders exactly this, top to bottom.
 /// ``AccountWording`` writes the bytes, ``AccountLicenseStates`` picks the state, and the window
@@ -18,7 +18,7 @@ public sealed record AccountLicenseState(
     // The screen's chooser buttons, in render order. Empty for the transient states.
     IReadOnlyList<AccountAction> Buttons)
 {
-    /// The checking state shows no text at all (spec 6.3) - the window renders a spinner -
+    /// The checking state shows no text at all - the window renders a spinner -
     /// and it shows no buttons.
     public bool IsSpinner => Tone == AccountTone.Neutral;
 }

@@ -1,7 +1,7 @@
 namespace DaldaDor.Presentation;
 
 /// <summary>
-/// Picks what the Account window shows about the license (``AccountLicenseState``, spec 6.3).
+/// Picks what the Account window shows about the license (``AccountLicenseState``).
 /// Pure and unit-testable.
 ///
 /// Precedence, most specific signal first. The license's fields - not a device flag or the
@@ -11,7 +11,7 @@ namespace DaldaDor.Presentation;
 ///   2. A cached activation - "license active", with the type name and, when the license
 ///      expires, its expiry date.
 ///   3. A check already in flight (a sign-in, a window reopen racing its own initial check) - the
-///      neutral checking state (spec 6.3's Checking card: spinner, no text).
+///      neutral checking state (the Checking card: spinner, no text).
 ///   4. The last known-state check failed - an error line with a "Check Again" button.
 ///   5. A prior license ended (the "License ended" badge) - "your license has ended", plus the
 ///      buttons that apply right now (checkout and/or an eligible trial).
@@ -20,19 +20,19 @@ namespace DaldaDor.Presentation;
 /// </summary>
 public static class AccountLicenseStates
 {
-    /// <summary>The lapsed state's title - never an install blocker (spec 6.3's offline rule).</summary>
+    /// <summary>The lapsed state's title - never an install blocker.</summary>
     public const string OfflineTitle = "Connect to the internet";
 
     /// <summary>The active views' shared title, in both of their shapes.</summary>
     public const string ActiveTitle = "License active";
 
-    /// <summary>The neutral checking state's wording (spec 6.3).</summary>
+    /// <summary>The neutral checking state's wording.</summary>
     public const string CheckingTitle = "Checking your license…";
 
     /// <summary>The last known-state check failed - the servers' wording follows verbatim.</summary>
     public const string CheckFailedTitle = "Couldn't check your license";
 
-    /// <summary>The prior-license terminal state's wording (spec 6.3's license-ended state).</summary>
+    /// <summary>The prior-license terminal state's wording (the license-ended state).</summary>
     public const string EndedTitle = "Your license has ended";
 
     /// <summary>The prior-license terminal state's second line, verbatim from the spec.</summary>
@@ -63,7 +63,7 @@ public static class AccountLicenseStates
         bool canStartTrial)
     {
         // The lone retry button shared by the lapsed and check-failed cards.
-        IReadOnlyList<AccountAction> rawButtons = [AccountAction.CheckAgain];
+        IReadOnlyList<AccountAction> retryButtons = [AccountAction.CheckAgain];
 
         // A lapsed activation must not keep showing the last success-era "active" card.
         if (activated && offlineLapsed)
@@ -74,7 +74,7 @@ public static class AccountLicenseStates
                 AccountTone.Warning,
                 OfflineTitle,
                 "Can't verify your trial. Connect to the internet to continue.",
-                rawButtons);
+                retryButtons);
         }
 
         // An activated license wins over an in-flight check or an earlier error, so a background
@@ -105,7 +105,7 @@ public static class AccountLicenseStates
         {
             // A failed refresh must never read as a license ended, and the window says what
             // happened rather than staying on "Checking…" forever.
-            return new AccountLicenseState(AccountTone.Error, CheckFailedTitle, checkError, rawButtons);
+            return new AccountLicenseState(AccountTone.Error, CheckFailedTitle, checkError, retryButtons);
         }
 
         // Reached only with no activation, no check running and no error, so a failed refresh can
@@ -130,12 +130,10 @@ public static class AccountLicenseStates
     {
         // An eligible license on the account hides checkout and trial entirely; the trial button
         // appears only between Get License and Check Again.
-        IReadOnlyList<AccountAction> choice = hasEligibleLicenses
+        return hasEligibleLicenses
             ? [AccountAction.ChooseLicense]
             : canStartTrial
                 ? [AccountAction.GetLicense, AccountAction.StartTrial, AccountAction.CheckAgain]
                 : [AccountAction.GetLicense, AccountAction.CheckAgain];
-
-        return choice;
     }
 }

@@ -13,7 +13,7 @@ public static class AccountWording
     /// </summary>
     public const string NoLicense = "No license on this computer yet.";
 
-    /// <summary>The terminal expiry/revocation state (spec 6.3's license-ended state).</summary>
+    /// <summary>The terminal expiry/revocation state (the license-ended state).</summary>
     public const string LicenseEnded = "Your license has ended. Your original network settings have been restored.";
 
     /// <summary>

@@ -35,16 +35,13 @@ public static class ConnectionChoiceRules
         string? serverType,
         bool? serverPppoe)
     {
-        // Membership tests use whatever comparison the passed collection's Contains provides.
-        var offeredSet = offered;
-
         string? fromMachine = kind switch
         {
             ConnectionKind.WiFi => "wifi",
             ConnectionKind.Ethernet => "direct_ethernet",
             // Cellular prefers the first spelling of the cellular type where the plan
             // offers it and falls back to the second.
-            ConnectionKind.Cellular => offeredSet.Contains("cellular_lte5g")
+            ConnectionKind.Cellular => offered.Contains("cellular_lte5g")
                 ? "cellular_lte5g"
                 : "cellular_lte_5g",
             _ => null,
@@ -52,7 +49,7 @@ public static class ConnectionChoiceRules
 
         // The machine's own type is used only when the plan offers it; otherwise the license's
         // type is tried next.
-        if (fromMachine is not null && offeredSet.Contains(fromMachine))
+        if (fromMachine is not null && offered.Contains(fromMachine))
         {
             // Cellular is never marked PPPoE; otherwise an MTU of exactly 1492 marks PPPoE and a
             // missing measurement does not.
@@ -60,7 +57,7 @@ public static class ConnectionChoiceRules
         }
 
         // A VPN type stored on the license is never restored as the starting choice.
-        if (serverType is not null && offeredSet.Contains(serverType) && !IsVpn(serverType))
+        if (serverType is not null && offered.Contains(serverType) && !IsVpn(serverType))
         {
             // The license's route keeps its stored PPPoE flag and ignores the measured MTU; an
             // unknown flag reads as false.
@@ -69,9 +66,9 @@ public static class ConnectionChoiceRules
 
         // The fallback picks the first offered non-VPN type in the collection's own enumeration
         // order.
-        string? type = offeredSet.Contains("direct_ethernet")
+        string? type = offered.Contains("direct_ethernet")
             ? "direct_ethernet"
-            : offeredSet.FirstOrDefault(value => !IsVpn(value));
+            : offered.FirstOrDefault(value => !IsVpn(value));
 
         return type is null ? null : new ConnectionChoice(type, kind != ConnectionKind.Cellular && measuredMtu == PppoeMtu, FromAdapter: false);
     }

@@ -28,7 +28,7 @@ public static class GaugeMath
         // Whole values, including 0 and negative whole numbers, print without a decimal point.
         if (v == Math.Round(v))
         {
-            // The cast assumes the value fits a long; non-finite input does not follow this path.
+            // The cast assumes the value fits a long; NaN does not follow this path.
             return ((long)v).ToString(CultureInfo.InvariantCulture);
         }
 

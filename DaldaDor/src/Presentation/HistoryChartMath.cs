@@ -43,7 +43,7 @@ public static class HistoryChartMath
     public static double ScaleFor(
         IReadOnlyList<DaldaDor.Monitor.ChartBucket>? buckets)
     {
-        return GraphAxis.NiceMax(PeakMaxMbps(buckets), minAxisMbps: 1);
+        return GraphAxis.NiceMax(PeakMaxMbps(buckets), minAxisMbps: GraphAxis.MinAxisMbps);
     }
 
     public static double X(int index, int count, double width)
@@ -93,13 +93,11 @@ public static class HistoryChartMath
                 continue;
             }
 
-            double raw = series == ChartSeries.Download
+            long raw = series == ChartSeries.Download
                 ? (value == ChartValue.Peak ? bk.DMax : bk.DAvg)
                 : (value == ChartValue.Peak ? bk.UMax : bk.UAvg);
 
-            // The cast truncates any fraction before conversion, so a raw 999.9 bytes/s plots as
-            // 999.
-            double valueMbps = ToMbps((long) raw);
+            double valueMbps = ToMbps(raw);
 
             if (current is null)
             {
@@ -271,7 +269,7 @@ public static class HistoryChartMath
         {
             var point = sorted[i];
 
-            if (point.Status is not { } status0)
+            if (point.Status is not { } status)
                 continue;
 
             long start = point.T;
@@ -296,7 +294,7 @@ public static class HistoryChartMath
             if (w <= 0) continue;
 
             if (segments.Count > 0
-                && segments[^1].Status == status0
+                && segments[^1].Status == status
                 && Math.Abs(segments[^1].X + segments[^1].Width - left) < 0.001)
             {
                 var prev = segments[^1];
@@ -304,7 +302,7 @@ public static class HistoryChartMath
             }
             else
             {
-                segments.Add(new HealthSegment(left, w, status0));
+                segments.Add(new HealthSegment(left, w, status));
             }
         }
 

@@ -3,7 +3,7 @@ namespace DaldaDor.Presentation;
 /// <summary>
 /// Axis maximum that rises at once but falls only after the lower target has held for FallDelay.
 /// </summary>
-public sealed class LiveAxis(double minAxisMbps = 1)
+public sealed class LiveAxis(double minAxisMbps = GraphAxis.MinAxisMbps)
 {
     public static readonly TimeSpan FallDelay = TimeSpan.FromSeconds(10);
     private readonly double _minAxisMbps = minAxisMbps;

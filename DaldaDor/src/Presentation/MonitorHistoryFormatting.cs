@@ -104,7 +104,7 @@ public static class MonitorHistoryFormatting
         string duration = Duration(end - outage.Start);
         // Only the exact end reason "stopped" earns the qualifier; any other reason, or none,
         // shows the plain duration.
-        return outage.EndReason == "stopped"
+        return outage.EndReason == OutageRecord.Stopped
             ? "at least " + duration + " (monitoring stopped)"
             : duration;
     }

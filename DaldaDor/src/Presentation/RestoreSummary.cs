@@ -20,7 +20,7 @@ public static class RestoreSummary
     public static RestoreSummaryText Describe(RestoreOriginalResult result)
     {
         // Failed and skipped mechanisms both count as not restored.
-        var strangers = RestoreNames.Join(
+        var notRestored = RestoreNames.Join(
             result.Failed.Select(f => f.Label)
                 .Concat((result.Skipped ?? []).Select(k => k.MechanismId)));
 
@@ -38,7 +38,7 @@ public static class RestoreSummary
 
         // Restored counts only as a flag here; the exact number never reaches the sentence.
         var restored = result.Restored.Count > 0;
-        if (strangers.Length > 0 || notChecked.Length > 0)
+        if (notRestored.Length > 0 || notChecked.Length > 0)
         {
             // Something may have been restored despite the problems; name that instead of
             // forgetting it.
@@ -46,10 +46,10 @@ public static class RestoreSummary
 
             // Each clause gets a leading space only when text comes before it, so the sentence
             // never starts with a space.
-            if (strangers.Length > 0)
+            if (notRestored.Length > 0)
             {
                 message += (message.Length > 0 ? " " : string.Empty)
-                    + "Could not restore: " + strangers + ".";
+                    + "Could not restore: " + notRestored + ".";
             }
 
             if (notChecked.Length > 0)
@@ -61,7 +61,7 @@ public static class RestoreSummary
             // Only failures with nothing restored are an Error; unchecked settings alone, or a
             // partial restore, stay a Warning.
             return new RestoreSummaryText(
-                strangers.Length > 0 && !restored ? RestoreSeverity.Error : RestoreSeverity.Warning,
+                notRestored.Length > 0 && !restored ? RestoreSeverity.Error : RestoreSeverity.Warning,
                 message + leftAlone + restartNotice);
         }
 

@@ -52,7 +52,7 @@ public sealed class ResultMessageTracker
     /// </summary>
     public static TimeSpan? Lifetime(RestoreSeverity severity)
     {
-        // Only Success expires; Warning, Failed and Info stay until replaced or cleared.
+        // Only Success expires; Warning, Error and Info stay until replaced or cleared.
         return severity == RestoreSeverity.Success ? SuccessLifetime : null;
     }
 }

@@ -183,8 +183,7 @@ public sealed partial class AuthViewModel : ObservableObject
     {
         // The fields are cleared only after RegisterAsync succeeds, so a failed attempt keeps the
         // typed values for another try.
-        var submitted = NewAccountPassword;
-        var user = await _session.RegisterAsync(NewAccountEmail, submitted).ConfigureAwait(true);
+        var user = await _session.RegisterAsync(NewAccountEmail, NewAccountPassword).ConfigureAwait(true);
         NewAccountEmail = "";
         NewAccountPassword = "";
         IsCreatingAccount = false;
